@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Controls;
+
+namespace GARNODOR.App.Views.Reports;
+
+public partial class StaleBusinessesView : UserControl
+{
+    public StaleBusinessesView() => InitializeComponent();
+
+    private void GoToPageTextBox_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || sender is not TextBox tb) return;
+        tb.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+        e.Handled = true;
+    }
+}

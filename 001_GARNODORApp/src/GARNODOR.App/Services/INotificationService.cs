@@ -1,0 +1,9 @@
+namespace GARNODOR.App.Services;
+
+public interface INotificationService
+{
+    void Success(string title, string message);
+    void Info(string title, string message);
+    void Warning(string title, string message);
+    void Error(string title, string message);
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace GARNODOR.App.Services;
+
+public interface IThemeService
+{
+    IReadOnlyList<string> AvailableThemes { get; }
+
+    void ApplyTheme(string themeName);
+}

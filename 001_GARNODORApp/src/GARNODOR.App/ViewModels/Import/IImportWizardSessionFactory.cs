@@ -1,0 +1,6 @@
+namespace GARNODOR.App.ViewModels.Import;
+
+public interface IImportWizardSessionFactory
+{
+    ImportWizardSession Create();
+}

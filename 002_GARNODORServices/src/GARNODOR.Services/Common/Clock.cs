@@ -1,0 +1,7 @@
+namespace GARNODOR.Services.Common;
+
+public interface IClock
+{
+    DateTime UtcNow { get; }
+    DateTime LocalNow { get; }
+}

@@ -1,0 +1,6 @@
+namespace GARNODOR.Services.Marketing.Email;
+
+public interface ITrackingSyncService
+{
+    Task<TrackingSyncResult> SyncAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,3 @@
+namespace GARNODOR.Services.Settings;
+
+public sealed record MicrosoftSignInResult(string Account, string RefreshToken);

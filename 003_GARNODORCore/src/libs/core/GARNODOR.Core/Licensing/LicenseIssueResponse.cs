@@ -1,0 +1,7 @@
+namespace GARNODOR.Core.Licensing;
+
+public sealed class LicenseIssueResponse
+{
+    public string LicenseKey { get; set; } = "";
+    public LicenseInfo License { get; set; } = new();
+}
