@@ -2,8 +2,8 @@ namespace GARNODOR.Core.Crm;
 
 public sealed class ActivitySummary
 {
-    public int OpenCount { get; init; }
-    public int DueTodayCount { get; init; }
-    public int OverdueCount { get; init; }
-    public int CompletedThisWeekCount { get; init; }
+    public int OpenCount { get; set; }
+    public int DueTodayCount { get; set; }
+    public int OverdueCount { get; set; }
+    public int CompletedThisWeekCount { get; set; }
 }

@@ -9,7 +9,9 @@ public enum LicenseCheckOutcome
     Success,
     Missing,
     Rejected,
-    OfflineGraceExpired
+    OfflineGraceExpired,
+    NotActivated,
+    NotLicensed
 }
 
 /// <summary>
