@@ -13,6 +13,9 @@ public class EmailTemplate
 
     public string BodyHtml { get; set; } = "";
 
+    /// <summary>The user who saved the template; only they or an Admin may change it.</summary>
+    public string CreatedBy { get; set; } = "";
+
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
 
     public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
