@@ -107,6 +107,11 @@ public class SmartListsViewModel : AsyncOperationViewModel
         OpenBusinessCommand = new RelayCommand(_ => OpenSelectedBusiness());
         DuplicateCommand = new AsyncRelayCommand(async _ => await DuplicateAsync());
         TogglePinCommand = new AsyncRelayCommand(async _ => await TogglePinAsync());
+        Results.CollectionChanged += (_, _) =>
+        {
+            (ExportResultsCsvCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
+            (ExportResultsExcelCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
+        };
     }
 
     public event Action<Business>? OpenBusinessRequested;

@@ -71,6 +71,11 @@ public sealed class SegmentationViewModel : AsyncOperationViewModel
         LoadMoreCommand = new AsyncRelayCommand(async _ => await LoadMoreAsync());
         TogglePinCommand = new AsyncRelayCommand(async _ => await TogglePinAsync());
         OpenBusinessCommand = new RelayCommand(_ => OpenSelectedBusiness());
+        Results.CollectionChanged += (_, _) =>
+        {
+            (ExportResultsCsvCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
+            (ExportResultsExcelCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
+        };
         AddRule();
     }
 
