@@ -1,3 +1,4 @@
+using GARNODOR.Core.Search;
 using GARNODOR.Data.Repositories;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
@@ -9,6 +10,7 @@ public static class DataExtensions
     public static IServiceCollection AddData(this IServiceCollection services)
     {
         services.AddDbContext<AppDbContext>();
+        services.AddSingleton<ISearchNormalizationService, SearchNormalizationService>();
         services.AddScoped<ImportSessionRepository>();
         services.AddScoped<IImportSessionRepository, SerializedImportSessionRepository>();
         services.AddScoped<MappingTemplateRepository>();

@@ -3,7 +3,6 @@ using GARNODOR.Core.Entities;
 using GARNODOR.Core.Importing.Duplicates;
 using GARNODOR.Core.Importing.Execution;
 using GARNODOR.Core.Importing.Records;
-using GARNODOR.Core.Interfaces;
 using GARNODOR.Core.Crm;
 using GARNODOR.Core.Search;
 using Microsoft.Data.Sqlite;
@@ -805,7 +804,7 @@ public class BusinessRepository : IBusinessRepository
         if (string.IsNullOrWhiteSpace(incomingValue))
             return;
 
-        if (updateMode == ImportUpdateMode.FillBlanks && !string.IsNullOrWhiteSpace(existingValue))
+        if (updateMode == ImportUpdateMode.FillBlankExistingFieldsOnly && !string.IsNullOrWhiteSpace(existingValue))
             return;
 
         assign(incomingValue.Trim());

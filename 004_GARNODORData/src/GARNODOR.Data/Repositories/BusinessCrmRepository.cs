@@ -1,5 +1,4 @@
 using GARNODOR.Core.Crm;
-using GARNODOR.Core.Interfaces.Repositories;
 using GARNODOR.Core.Entities;
 using GARNODOR.Data;
 using Microsoft.EntityFrameworkCore;
@@ -347,5 +346,14 @@ public class BusinessCrmRepository : IBusinessCrmRepository
             .Where(x => !x.IsSent && x.ReminderAt <= dueBeforeUtc)
             .OrderBy(x => x.ReminderAt)
             .ToListAsync(cancellationToken);
+    }
+
+    public Task MarkReminderSentAsync(int reminderId, DateTime sentAtUtc, CancellationToken cancellationToken = default)
+    {
+        return db.ActivityReminders
+            .Where(x => x.Id == reminderId)
+            .ExecuteUpdateAsync(setter => setter
+                .SetProperty(x => x.IsSent, true)
+                .SetProperty(x => x.SentAt, sentAtUtc), cancellationToken);
     }
 }

@@ -1,5 +1,4 @@
 using GARNODOR.Core.Entities;
-using GARNODOR.Core.Interfaces;
 using Microsoft.EntityFrameworkCore;
 
 namespace GARNODOR.Data.Repositories;

@@ -275,7 +275,7 @@ public sealed class SegmentRepository : ISegmentRepository
                 ? IdIn(parameter, matchedInDays)
                 : null,
             "KeyDateLabel" => context.KeyDateMatches.TryGetValue(rule, out var matchedByLabel)
-                ? IdIn(parameter, matchedByLabel, rule.Operator == SegmentOperator.Empty)
+                ? IdIn(parameter, matchedByLabel, rule.Operator == SegmentOperator.IsEmpty)
                 : null,
             "BusinessNumber" => BuildStringRule(parameter, nameof(Business.BusinessNumber), rule),
             "CorporationNumber" => BuildStringRule(parameter, nameof(Business.CorporationNumber), rule),
@@ -366,7 +366,7 @@ public sealed class SegmentRepository : ISegmentRepository
             Expression.Property(parameter, nameof(Business.RecordType)),
             Expression.Constant(target));
 
-        return rule.Operator == SegmentOperator.DoesNotEqual
+        return rule.Operator == SegmentOperator.NotEquals
             ? Expression.Not(equals)
             : equals;
     }
@@ -399,19 +399,19 @@ public sealed class SegmentRepository : ISegmentRepository
         {
             SegmentOperator.Equals =>
                 Expression.Equal(lowered, constant),
-            SegmentOperator.DoesNotEqual =>
+            SegmentOperator.NotEquals =>
                 Expression.NotEqual(lowered, constant),
             SegmentOperator.Contains =>
                 Expression.Call(lowered, nameof(string.Contains), Type.EmptyTypes, constant),
-            SegmentOperator.DoesNotContain =>
+            SegmentOperator.NotContains =>
                 Expression.Not(Expression.Call(lowered, nameof(string.Contains), Type.EmptyTypes, constant)),
             SegmentOperator.StartsWith =>
                 Expression.Call(lowered, nameof(string.StartsWith), Type.EmptyTypes, constant),
             SegmentOperator.EndsWith =>
                 Expression.Call(lowered, nameof(string.EndsWith), Type.EmptyTypes, constant),
-            SegmentOperator.Empty =>
+            SegmentOperator.IsEmpty =>
                 Expression.Equal(Expression.Property(safe, nameof(string.Length)), Expression.Constant(0)),
-            SegmentOperator.NotEmpty =>
+            SegmentOperator.IsNotEmpty =>
                 Expression.GreaterThan(Expression.Property(safe, nameof(string.Length)), Expression.Constant(0)),
             _ => Expression.Constant(true)
         };
@@ -435,7 +435,7 @@ public sealed class SegmentRepository : ISegmentRepository
         return rule.Operator switch
         {
             SegmentOperator.Equals => Expression.AndAlso(AtLeast(first), AtMost(first)),
-            SegmentOperator.DoesNotEqual => Expression.Not(Expression.AndAlso(AtLeast(first), AtMost(first))),
+            SegmentOperator.NotEquals => Expression.Not(Expression.AndAlso(AtLeast(first), AtMost(first))),
             SegmentOperator.GreaterThan => Expression.GreaterThan(total, Expression.Constant(first + 0.005)),
             SegmentOperator.GreaterThanOrEqual => AtLeast(first),
             SegmentOperator.LessThan => Expression.LessThan(total, Expression.Constant(first - 0.005)),
@@ -460,7 +460,7 @@ public sealed class SegmentRepository : ISegmentRepository
         {
             SegmentOperator.Equals =>
                 Expression.Equal(property, firstConstant),
-            SegmentOperator.DoesNotEqual =>
+            SegmentOperator.NotEquals =>
                 Expression.NotEqual(property, firstConstant),
             SegmentOperator.GreaterThan =>
                 Expression.GreaterThan(property, firstConstant),
@@ -490,13 +490,13 @@ public sealed class SegmentRepository : ISegmentRepository
 
         return rule.Operator switch
         {
-            SegmentOperator.Empty =>
+            SegmentOperator.IsEmpty =>
                 Expression.Not(hasValue),
-            SegmentOperator.NotEmpty =>
+            SegmentOperator.IsNotEmpty =>
                 hasValue,
             SegmentOperator.Equals =>
                 Expression.AndAlso(hasValue, Expression.Equal(value, number)),
-            SegmentOperator.DoesNotEqual =>
+            SegmentOperator.NotEquals =>
                 Expression.OrElse(Expression.Not(hasValue), Expression.NotEqual(value, number)),
             SegmentOperator.GreaterThan =>
                 Expression.AndAlso(hasValue, Expression.GreaterThan(value, number)),

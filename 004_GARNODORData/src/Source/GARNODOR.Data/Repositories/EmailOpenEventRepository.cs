@@ -2,7 +2,6 @@ namespace GARNODOR.Data.Repositories;
 
 using Microsoft.EntityFrameworkCore;
 using GARNODOR.Core.Marketing;
-using GARNODOR.Core.Interfaces;
 
 public class EmailOpenEventRepository : IEmailOpenEventRepository
 {
