@@ -18,6 +18,7 @@ public sealed class TestHost : IDisposable
     public TestHost(Action<IServiceCollection>? configure = null)
     {
         Root = Path.Combine(Path.GetTempPath(), "garnodor-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Root); // GetFolderPath gives "" for a folder that doesn't exist
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
         Directory.CreateDirectory(AppEditionInfo.DataDirectory);
 
