@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using GARNODOR.App.ViewModels.Administration;
 using GARNODOR.App.Views.Dialogs;
 using GARNODOR.Core.Entities;
 using GARNODOR.Core.Identity;
