@@ -128,7 +128,7 @@ namespace GARNODOR.App.Views.Marketing
             if (DataContext is not BulkEmailComposerViewModel viewModel) return;
 
             var subtitle = viewModel.PreviewRecipient != null ? $"Previewing for: {viewModel.PreviewRecipient.BusinessName}" : null;
-            TextDetailWindow.Show("Body Preview", viewModel.RenderedBodyPreview, subtitle, richHtml: true, richTextHeader: viewModel.RenderedSubjectPreview, diffMerges: true);
+            TextDetailWindow.Show("Body Preview", viewModel.RenderedBodyPreview, subtitle, isHtml: true, htmlHeading: viewModel.RenderedSubjectPreview);
         }
 
         private void ExpandBodyEditor_Click(object sender, RoutedEventArgs e)
@@ -256,7 +256,7 @@ namespace GARNODOR.App.Views.Marketing
                 (string.IsNullOrWhiteSpace(row.LastOpenedWith) ? "" : $"  •  Opened With: {row.LastOpenedWith}") +
                 (string.IsNullOrWhiteSpace(recipient.ErrorMessage) ? "" : $"\nError: {recipient.ErrorMessage}");
 
-            TextDetailWindow.Show($"Campaign: {campaign.Name}", campaign.BodyHtml, meta, richHtml: true, richTextHeader: campaign.Subject, diffMerges: false);
+            TextDetailWindow.Show($"Campaign: {campaign.Name}", campaign.BodyHtml, meta, isHtml: true, htmlHeading: campaign.Subject);
         }
 
         private void SuppressionGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
