@@ -1,3 +1,4 @@
+using System.IO;
 using Microsoft.Web.WebView2.Core;
 
 namespace GARNODOR.App.Helpers;
