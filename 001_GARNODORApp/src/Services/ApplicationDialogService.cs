@@ -1,6 +1,5 @@
 using System.Windows;
 
-using GARNODOR.Core.Interfaces;
 
 using GARNODOR.App.Views.Dialogs;
 

@@ -1,4 +1,3 @@
-using GARNODOR.Core.Interfaces;
 
 using Microsoft.Win32;
 

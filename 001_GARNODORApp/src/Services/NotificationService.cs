@@ -1,4 +1,3 @@
-using GARNODOR.Core.Interfaces;
 
 using GARNODOR.App.Views.Dialogs;
 using Serilog;

@@ -1,5 +1,4 @@
 using System.Windows;
-using GARNODOR.Core.Interfaces;
 namespace GARNODOR.App.Services;
 public class ThemeService : IThemeService
 {

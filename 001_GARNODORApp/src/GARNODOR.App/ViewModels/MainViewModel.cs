@@ -1473,7 +1473,7 @@ public class MainViewModel : ViewModelBase
                 await NavigateAsync("Businesses");
                 OnNewBusinessRequested();
             },
-            score: 110));
+            basePriority: 110));
 
         CommandPaletteItems.Add(new CommandPaletteItemViewModel(
             "Search businesses",
@@ -1488,7 +1488,7 @@ public class MainViewModel : ViewModelBase
                 if (BusinessExplorer.SearchCommand.CanExecute(null))
                     BusinessExplorer.SearchCommand.Execute(null);
             },
-            score: 100));
+            basePriority: 100));
 
         AddWorkspaceCommand("Sales Pipeline", "CRM", "Manage opportunities on the sales Kanban board.", "crm opportunity deals pipeline kanban sales", "Sales Pipeline");
 
@@ -1526,7 +1526,7 @@ public class MainViewModel : ViewModelBase
                     if (SmartLists.SelectedSmartList != null)
                         SmartLists.RunCommand.Execute(null);
                 },
-                score: captured.IsPinned ? 80 : 35));
+                basePriority: captured.IsPinned ? 80 : 35));
         }
 
         foreach (Business recent in recentBusinesses)
@@ -1539,7 +1539,7 @@ public class MainViewModel : ViewModelBase
                     .Where(x => !string.IsNullOrWhiteSpace(x))),
                 $"recent business {capturedBusiness.BusinessName} {capturedBusiness.Phone} {capturedBusiness.Email} {capturedBusiness.Website}",
                 () => OpenBusinessProfileAsync(capturedBusiness),
-                score: 70));
+                basePriority: 70));
         }
 
         RefreshCommandPaletteItems();
@@ -1557,7 +1557,7 @@ public class MainViewModel : ViewModelBase
             description,
             keywords,
             () => NavigateAsync(workspace),
-            score: 20));
+            basePriority: 20));
 
     private void RefreshCommandPaletteItems()
     {

@@ -1548,7 +1548,7 @@ namespace GARNODOR.App.ViewModels
                 // carries on with the remaining recipients.
                 var preferences = await userPreferencesService.LoadAsync();
                 var schedules = await reportScheduleSettingsService.LoadAsync();
-                var activeSchedules = schedules.Schedules.Count(s => s.Frequency != ScheduleFrequency.Off);
+                var activeSchedules = schedules.Schedules.Count(s => s.Frequency != ScheduleFrequency.Disabled);
                 if (ReportRecipientParser.Parse(preferences.ReportRecipientEmails).Count > 0
                     || activeSchedules > 0)
                 {
@@ -1587,9 +1587,9 @@ namespace GARNODOR.App.ViewModels
                     if (removingLastRecipient)
                     {
                         var schedules = await reportScheduleSettingsService.LoadAsync(token);
-                        foreach (var schedule in schedules.Schedules.Where(s => s.Frequency != ScheduleFrequency.Off))
+                        foreach (var schedule in schedules.Schedules.Where(s => s.Frequency != ScheduleFrequency.Disabled))
                         {
-                            schedule.Frequency = ScheduleFrequency.Off;
+                            schedule.Frequency = ScheduleFrequency.Disabled;
                             turnedOff++;
                         }
 

@@ -38,7 +38,9 @@ public abstract class AsyncOperationViewModel : ViewModelBase
     /// True while there is work to cancel. Kept apart from <see cref="IsBusy"/> so a screen can show
     /// the busy state without inviting input and offer Cancel at the same time.
     /// </summary>
-    public bool CanCancel => operationCancellation != null;
+    public bool CanCancel => operationCancellation != null && isCancellable;
+
+    private bool isCancellable = true;
 
     /// <summary>
     /// Yields to the dispatcher at Render priority and then waits for the next composition
@@ -69,12 +71,22 @@ public abstract class AsyncOperationViewModel : ViewModelBase
     /// Runs <paramref name="operation"/> with the busy state set around it.
     ///
     /// Any operation already running is asked to cancel first and is awaited before this one
-    /// starts, so two operations never run at once.
+    /// starts, so two operations never run at once. <paramref name="showOverlay"/> false runs it
+    /// without raising <see cref="IsBusy"/>, <paramref name="showBusyMessage"/> false without a
+    /// <see cref="BusyMessage"/>, and <paramref name="canCancel"/> false without offering Cancel.
+    /// The callers' <paramref name="reloadOnSuccess"/>, <paramref name="modal"/> and
+    /// <paramref name="showSuccessMessage"/> say what they do themselves; they change nothing here.
     /// </summary>
     protected async Task ExecuteBusyAsync(
         string message,
         Func<CancellationToken, Task> operation,
-        bool showErrors = true)
+        bool showErrors = true,
+        bool showOverlay = true,
+        bool showBusyMessage = true,
+        bool canCancel = true,
+        bool reloadOnSuccess = false,
+        bool modal = false,
+        bool showSuccessMessage = true)
     {
         ArgumentNullException.ThrowIfNull(operation);
 
@@ -89,8 +101,9 @@ public abstract class AsyncOperationViewModel : ViewModelBase
         try
         {
             operationCancellation = cancellation;
-            IsBusy = true;
-            BusyMessage = message;
+            isCancellable = canCancel;
+            IsBusy = showOverlay || modal;
+            BusyMessage = showBusyMessage ? message : "";
             OnPropertyChanged(nameof(CanCancel));
             await YieldUntilRenderedAsync();
             var stopwatch = Stopwatch.StartNew();

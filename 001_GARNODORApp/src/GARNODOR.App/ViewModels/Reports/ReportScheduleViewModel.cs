@@ -200,7 +200,7 @@ public sealed class ReportScheduleViewModel : AsyncOperationViewModel
 
     public async Task SaveAsync()
     {
-        if (SelectedFrequency != ScheduleFrequency.None)
+        if (SelectedFrequency != ScheduleFrequency.Disabled)
         {
             //why: an enabled schedule has no one to send to until recipients are configured; say so plainly here
             var siteSettings = await userPreferencesService.LoadAsync().ConfigureAwait(true);

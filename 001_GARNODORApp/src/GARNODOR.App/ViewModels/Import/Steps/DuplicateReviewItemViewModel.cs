@@ -22,13 +22,13 @@ public class DuplicateReviewItemViewModel : ViewModelBase
             ? RecommendedDecision
             : match.Decision;
 
-        updateMode = ImportUpdateMode.ReplaceNonEmptyValues;
+        updateMode = ImportUpdateMode.ReplaceWithIncomingValues;
         match.Decision = decision;
 
         MergeCommand = new RelayCommand(_ => SetDecision(DuplicateMatchDecision.Merge));
-        UpdateCommand = new RelayCommand(_ => SetDecision(DuplicateMatchDecision.Update));
+        UpdateCommand = new RelayCommand(_ => SetDecision(DuplicateMatchDecision.UpdateExisting));
         CreateNewCommand = new RelayCommand(_ => SetDecision(DuplicateMatchDecision.CreateNew));
-        IgnoreCommand = new RelayCommand(_ => SetDecision(DuplicateMatchDecision.Skip));
+        IgnoreCommand = new RelayCommand(_ => SetDecision(DuplicateMatchDecision.Ignore));
         AcceptRecommendationCommand = new RelayCommand(_ => Decision = RecommendedDecision);
     }
 
@@ -37,15 +37,15 @@ public class DuplicateReviewItemViewModel : ViewModelBase
     public ObservableCollection<DuplicateMatchDecision> DecisionOptions { get; } =
     [
         DuplicateMatchDecision.Merge,
-        DuplicateMatchDecision.Update,
+        DuplicateMatchDecision.UpdateExisting,
         DuplicateMatchDecision.CreateNew,
-        DuplicateMatchDecision.Skip
+        DuplicateMatchDecision.Ignore
     ];
 
     public ObservableCollection<ImportUpdateMode> UpdateModeOptions { get; } =
     [
-        ImportUpdateMode.ReplaceNonEmptyValues,
-        ImportUpdateMode.FillBlanksOnly
+        ImportUpdateMode.ReplaceWithIncomingValues,
+        ImportUpdateMode.FillBlankExistingFieldsOnly
     ];
 
     public DuplicateMatchDecision RecommendedDecision { get; }
@@ -139,7 +139,7 @@ public class DuplicateReviewItemViewModel : ViewModelBase
     public string RecommendationDisplay => RecommendedDecision switch
     {
         DuplicateMatchDecision.Merge => "Recommended: Merge / Update Existing",
-        DuplicateMatchDecision.Update => "Recommended: Update Existing",
+        DuplicateMatchDecision.UpdateExisting => "Recommended: Update Existing",
         DuplicateMatchDecision.CreateNew => "Recommended: Create New",
         _ => "Recommended: Review"
     };
@@ -150,7 +150,7 @@ public class DuplicateReviewItemViewModel : ViewModelBase
         "Low duplicate confidence";
 
     public bool UsesExistingBusiness =>
-        Decision is DuplicateMatchDecision.Merge or DuplicateMatchDecision.Update;
+        Decision is DuplicateMatchDecision.Merge or DuplicateMatchDecision.UpdateExisting;
 
     public DuplicateMatchDecision Decision
     {
@@ -185,9 +185,9 @@ public class DuplicateReviewItemViewModel : ViewModelBase
     public string DecisionDisplay => Decision switch
     {
         DuplicateMatchDecision.Merge => "Merge / Update Existing",
-        DuplicateMatchDecision.Update => "Update Existing",
+        DuplicateMatchDecision.UpdateExisting => "Update Existing",
         DuplicateMatchDecision.CreateNew => "Create New",
-        DuplicateMatchDecision.Skip => "Skip",
+        DuplicateMatchDecision.Ignore => "Skip",
         _ => "Undecided"
     };
 
@@ -200,7 +200,7 @@ public class DuplicateReviewItemViewModel : ViewModelBase
 
     public string UpdateModeDisplay => UpdateMode switch
     {
-        ImportUpdateMode.FillBlanksOnly => "Fill blank existing fields only",
+        ImportUpdateMode.FillBlankExistingFieldsOnly => "Fill blank existing fields only",
         _ => "Replace existing values with non-empty incoming values"
     };
 
@@ -223,7 +223,7 @@ public class DuplicateReviewItemViewModel : ViewModelBase
         }
 
         return score >= 0.85d
-            ? DuplicateMatchDecision.Update
+            ? DuplicateMatchDecision.UpdateExisting
             : DuplicateMatchDecision.CreateNew;
     }
 }

@@ -26,8 +26,8 @@ public class DuplicateReviewViewModel : ViewModelBase
         UpdateAllReviewMatchesCommand = new RelayCommand(_ => UpdateAllReviewMatches());
         MergeVeryHighMatchesCommand = new RelayCommand(_ => MergeVeryHighMatches());
         CreateLowConfidenceMatchesCommand = new RelayCommand(_ => CreateLowConfidenceMatches());
-        FillBlankFieldsForAllUpdatesCommand = new RelayCommand(_ => SetUpdateModeForUpdates(ImportUpdateMode.FillBlanksOnly));
-        ReplaceValuesForAllUpdatesCommand = new RelayCommand(_ => SetUpdateModeForUpdates(ImportUpdateMode.ReplaceNonEmptyValues));
+        FillBlankFieldsForAllUpdatesCommand = new RelayCommand(_ => SetUpdateModeForUpdates(ImportUpdateMode.FillBlankExistingFieldsOnly));
+        ReplaceValuesForAllUpdatesCommand = new RelayCommand(_ => SetUpdateModeForUpdates(ImportUpdateMode.ReplaceWithIncomingValues));
         ClearDecisionsCommand = new RelayCommand(_ => ClearDecisions());
     }
 
@@ -53,7 +53,7 @@ public class DuplicateReviewViewModel : ViewModelBase
         Matches.Count(x => x.RecommendedDecision == DuplicateMatchDecision.Merge);
 
     public int RecommendedUpdateCount =>
-        Matches.Count(x => x.RecommendedDecision == DuplicateMatchDecision.Update);
+        Matches.Count(x => x.RecommendedDecision == DuplicateMatchDecision.UpdateExisting);
 
     public int RecommendedCreateCount =>
         Matches.Count(x => x.RecommendedDecision == DuplicateMatchDecision.CreateNew);
@@ -145,7 +145,7 @@ public class DuplicateReviewViewModel : ViewModelBase
                      x.Match.OverallScore >= 0.85d &&
                      x.Match.OverallScore < 0.98d))
         {
-            match.Decision = DuplicateMatchDecision.Update;
+            match.Decision = DuplicateMatchDecision.UpdateExisting;
         }
 
         StatusMessage = "All 85–97% matches were marked Update Existing.";
@@ -178,12 +178,12 @@ public class DuplicateReviewViewModel : ViewModelBase
     {
         foreach (var match in Matches.Where(x =>
                      x.Decision == DuplicateMatchDecision.Merge ||
-                     x.Decision == DuplicateMatchDecision.Update))
+                     x.Decision == DuplicateMatchDecision.UpdateExisting))
         {
             match.UpdateMode = updateMode;
         }
 
-        StatusMessage = updateMode == ImportUpdateMode.FillBlanksOnly
+        StatusMessage = updateMode == ImportUpdateMode.FillBlankExistingFieldsOnly
             ? "All updates will fill blank existing fields only."
             : "All updates will replace existing values with non-empty incoming values.";
     }

@@ -489,7 +489,7 @@ public class ExistingMatchReviewViewModel : ViewModelBase
         foreach (var item in Matches.Where(x => x.Match.IsStrongMatch))
         {
             item.Decision =
-                DuplicateMatchDecision.MergeIntoExisting;
+                DuplicateMatchDecision.Merge;
         }
 
         StatusMessage =

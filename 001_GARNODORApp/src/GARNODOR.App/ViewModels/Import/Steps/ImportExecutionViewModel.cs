@@ -370,18 +370,17 @@ public class ImportExecutionViewModel : ViewModelBase
 
             var action = match.Decision switch
             {
-                DuplicateMatchDecision.Update => ImportBusinessAction.Update,
-                DuplicateMatchDecision.SkipDuplicate => ImportBusinessAction.Skip,
+                DuplicateMatchDecision.UpdateExisting => ImportBusinessAction.UpdateExisting,
+                DuplicateMatchDecision.Ignore => ImportBusinessAction.Skip,
                 DuplicateMatchDecision.CreateNew => ImportBusinessAction.CreateNew,
-                DuplicateMatchDecision.UpdateField => ImportBusinessAction.Skip,
-                DuplicateMatchDecision.UpdateAllFields => ImportBusinessAction.Update,
+                DuplicateMatchDecision.Merge => ImportBusinessAction.UpdateExisting,
                 _ => ImportBusinessAction.Skip
             };
             instructions.Add(new ImportBusinessInstruction
             {
                 Record = record,
                 Action = action,
-                ExistingBusinessId = action == ImportBusinessAction.Update ? match.Match.Candidate.ExistingBusinessId : null,
+                ExistingBusinessId = action == ImportBusinessAction.UpdateExisting ? match.Match.Candidate.ExistingBusinessId : null,
                 MatchScore = match.Match.OverallScore,
                 UpdateMode = match.UpdateMode
             });
