@@ -59,8 +59,8 @@ public sealed class SourceChannelViewModel : ReportViewModelBase<SourceChannelRo
             fileNamePrefix: ReportFileNamePrefix,
             rows: rows,
             columns: SourceChannelExportColumns.All,
-            triggerKind: "Manual",
-            dateRangeSummary: Filter.DescribeSelectedRange()).ConfigureAwait(true);
+            triggeredBy: "Manual",
+            dateRangeDescription: Filter.DescribeSelectedRange()).ConfigureAwait(true);
 
         Schedule.ScheduleStatusMessage = result.Success
             ? $"Sent just now to {result.Recipients.Count} recipient(s)."

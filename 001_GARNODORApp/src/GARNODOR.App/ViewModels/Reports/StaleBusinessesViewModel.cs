@@ -81,8 +81,8 @@ public sealed class StaleBusinessesViewModel : ReportViewModelBase<StaleBusiness
             ReportFileNamePrefix,
             rows,
             StaleBusinessesExportColumns.All,
-            deliveryMode: "Manual",
-            selectedRange: Filter.DescribeSelectedRange());
+            triggeredBy: "Manual",
+            dateRangeDescription: Filter.DescribeSelectedRange());
 
         Schedule.ScheduleStatusMessage = result.Success
             ? $"Sent just now to {result.Recipients.Count} recipient(s)."

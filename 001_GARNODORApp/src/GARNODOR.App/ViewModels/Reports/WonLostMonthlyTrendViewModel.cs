@@ -64,8 +64,8 @@ public sealed class WonLostMonthlyTrendViewModel : ReportViewModelBase<WonLostMo
             ReportFileNamePrefix,
             rows,
             WonLostMonthlyTrendExportColumns.All,
-            deliveryMode: "Manual",
-            selectedRange: Filter.DescribeSelectedRange());
+            triggeredBy: "Manual",
+            dateRangeDescription: Filter.DescribeSelectedRange());
 
         Schedule.ScheduleStatusMessage = result.Success
             ? $"Sent just now to {result.Recipients.Count} recipient(s)."
