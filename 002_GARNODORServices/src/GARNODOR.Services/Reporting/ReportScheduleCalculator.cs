@@ -7,6 +7,11 @@ namespace GARNODOR.Services.Reporting;
 /// </summary>
 public static class ReportScheduleCalculator
 {
+    /// <summary>The days a monthly schedule can name; a day past the month's end runs on its last day.</summary>
+    public const int MinDayOfMonth = 1;
+
+    public const int MaxDayOfMonth = 31;
+
     public static bool IsDue(ReportSchedule schedule, DateTime nowLocal)
     {
         if (schedule.Frequency == ScheduleFrequency.None)

@@ -939,7 +939,7 @@ public class BulkEmailComposerViewModel : AsyncOperationViewModel
         {
             BulkEmailPrepareResult result = await bulkEmailService.PrepareRecipientsAsync(
                 filteredRecipients,
-                excludeAlreadySentToTemplateId: GetExcludeTemplateId(),
+                excludeAlreadySentTemplateId: GetExcludeTemplateId(),
                 cancellationToken: token);
 
             lastPrepareResult = result;
@@ -1006,7 +1006,7 @@ public class BulkEmailComposerViewModel : AsyncOperationViewModel
         {
             BulkEmailPrepareResult prepareResult = await bulkEmailService.PrepareRecipientsAsync(
                 filteredRecipients,
-                excludeAlreadySentToTemplateId: GetExcludeTemplateId(),
+                excludeAlreadySentTemplateId: GetExcludeTemplateId(),
                 cancellationToken: token);
 
             // Persist the rule this prepare ran under before either send path saves the campaign.
@@ -1048,7 +1048,7 @@ public class BulkEmailComposerViewModel : AsyncOperationViewModel
                     SelectedTemplate?.Id,
                     prepareResult,
                     scheduledSendAtUtc.Value,
-                    createdBy: currentUserService.Username,
+                    scheduledBy: currentUserService.Username,
                     cancellationToken: token);
 
                 EmailCampaignFileStore.SaveAttachments(scheduledCampaign.Id, attachmentPaths);
