@@ -25,6 +25,7 @@ using GARNODOR.App.ViewModels.Segmentation;
 using GARNODOR.App.ViewModels.Shell;
 using GARNODOR.App.Views.Identity;
 using GARNODOR.Core.Entities;
+using GARNODOR.Core.Licensing;
 using GARNODOR.Core.Settings;
 using GARNODOR.Data;
 using GARNODOR.Data.Repositories;
