@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using GARNODOR.Core.Entities;
-using GARNODOR.Data.Context;
+using GARNODOR.Data;
 using GARNODOR.Data.Repositories;
 
 namespace GARNODOR.Services.DataStudio;

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using GARNODOR.Core.Diagnostics;
 using GARNODOR.Core.Licensing;
-using GARNODOR.Data.Context;
+using GARNODOR.Data;
 using GARNODOR.Services.Settings;
 using Microsoft.Extensions.DependencyInjection;
 

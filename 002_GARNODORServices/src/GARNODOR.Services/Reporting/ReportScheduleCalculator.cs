@@ -9,7 +9,7 @@ public static class ReportScheduleCalculator
 {
     public static bool IsDue(ReportSchedule schedule, DateTime nowLocal)
     {
-        if (schedule.Frequency == ScheduleFrequency.None)
+        if (schedule.Frequency == ScheduleFrequency.Disabled)
         {
             return false;
         }
@@ -45,7 +45,7 @@ public static class ReportScheduleCalculator
 
     public static string Describe(ReportSchedule schedule)
     {
-        if (schedule.Frequency == ScheduleFrequency.None)
+        if (schedule.Frequency == ScheduleFrequency.Disabled)
         {
             return "Not scheduled.";
         }
