@@ -1,6 +1,7 @@
 using GARNODOR.Core.Diagnostics;
 using GARNODOR.Core.Licensing;
 using GARNODOR.Data;
+using GARNODOR.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -24,6 +25,7 @@ public sealed class TestHost : IDisposable
 
         var services = new ServiceCollection();
         services.AddLogging();
+        services.AddServices();
         services.AddData();
         configure?.Invoke(services);
         Services = services.BuildServiceProvider();
