@@ -33,7 +33,7 @@ public interface IBulkEmailService
 
     Task SendCampaignAsync(
         int campaignId,
-        IProgress<BulkEmailSendProgress> progress,
+        IProgress<BulkEmailSendProgress>? progress,
         string createdBy = "System",
         CancellationToken cancellationToken = default);
 

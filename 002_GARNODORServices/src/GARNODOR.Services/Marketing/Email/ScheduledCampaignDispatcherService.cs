@@ -65,7 +65,7 @@ public class ScheduledCampaignDispatcherService : IScheduledCampaignDispatcherSe
                 try
                 {
                     var by = string.IsNullOrWhiteSpace(campaign.ScheduledBy) ? "System" : campaign.ScheduledBy;
-                    await bulkEmail.SendCampaignAsync(campaign.Id, requestedBy: by);
+                    await bulkEmail.SendCampaignAsync(campaign.Id, progress: null, createdBy: by);
                     CampaignDispatched?.Invoke(campaign);
                 }
                 catch (Exception ex)
