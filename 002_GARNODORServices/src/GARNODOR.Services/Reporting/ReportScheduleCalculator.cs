@@ -7,9 +7,14 @@ namespace GARNODOR.Services.Reporting;
 /// </summary>
 public static class ReportScheduleCalculator
 {
+    /// <summary>The days a monthly schedule can name; a day past the month's end runs on its last day.</summary>
+    public const int MinDayOfMonth = 1;
+
+    public const int MaxDayOfMonth = 31;
+
     public static bool IsDue(ReportSchedule schedule, DateTime nowLocal)
     {
-        if (schedule.Frequency == ScheduleFrequency.None)
+        if (schedule.Frequency == ScheduleFrequency.Disabled)
         {
             return false;
         }
@@ -45,7 +50,7 @@ public static class ReportScheduleCalculator
 
     public static string Describe(ReportSchedule schedule)
     {
-        if (schedule.Frequency == ScheduleFrequency.None)
+        if (schedule.Frequency == ScheduleFrequency.Disabled)
         {
             return "Not scheduled.";
         }
