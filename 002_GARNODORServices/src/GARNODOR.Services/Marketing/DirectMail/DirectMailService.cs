@@ -181,10 +181,10 @@ public class DirectMailService : IDirectMailService
         else
             await dataExportService.ExportToCsvAsync(recipients, MailingListColumns, filePath, cancellationToken);
 
-        var report = new DirectMailProgress { TotalRecipients = recipients.Count };
         var exportedAt = DateTime.UtcNow;
-        foreach (var recipient in recipients)
+        for (int i = 0; i < recipients.Count; i++)
         {
+            var recipient = recipients[i];
             if (recipient.Status == DirectMailRecipientStatus.Pending)
             {
                 recipient.Status = DirectMailRecipientStatus.Exported;
@@ -192,16 +192,12 @@ public class DirectMailService : IDirectMailService
 
             recipient.ExportedAtUtc = exportedAt;
             await repository.UpdateRecipientAsync(recipient, cancellationToken);
-
-            report.Processed++;
-            report.SuccessCount++;
-            report.CurrentRecipient = recipient.BusinessName;
             progress?.Report(new DirectMailProgress
             {
-                TotalRecipients = report.TotalRecipients,
-                Processed = report.Processed,
-                SuccessCount = report.SuccessCount,
-                CurrentRecipient = report.CurrentRecipient
+                TotalRecipients = recipients.Count,
+                Processed = i + 1,
+                SuccessCount = i + 1,
+                CurrentRecipient = recipient.BusinessName
             });
         }
 
