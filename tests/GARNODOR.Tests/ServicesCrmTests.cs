@@ -143,4 +143,23 @@ public class ServicesCrmTests
         Assert.Equal(0, opportunities.CalculateSummary(await opportunities.GetByBusinessAsync(id)).OpenCount);
         await Assert.ThrowsAsync<InvalidOperationException>(() => opportunities.SaveAsync(new Opportunity { BusinessId = id, Name = "X", Stage = "Maybe" }));
     }
+
+    [Fact]
+    public async Task Documents_are_copied_into_the_data_folder_and_removed_with_their_record()
+    {
+        var (host, scope, id) = await StartAsync();
+        using var _ = host;
+        var documents = scope.ServiceProvider.GetRequiredService<IBusinessDocumentService>();
+        var source = Path.Combine(host.Root, "contract.pdf");
+        await File.WriteAllTextAsync(source, "%PDF-1.4 tiny");
+
+        var document = await documents.UploadDocumentAsync(id, source, "", "ana", " Signed copy ");
+
+        Assert.Equal(("contract.pdf", "Other", "Signed copy", 13L), (document.FileName, document.Category, document.Description, document.FileSizeBytes));
+        Assert.StartsWith(Path.Combine(host.Root), document.StoragePath);
+        Assert.True(File.Exists(document.StoragePath));
+        await documents.DeleteDocumentAsync(document.Id);
+        Assert.False(File.Exists(document.StoragePath));
+        Assert.Empty(await documents.GetDocumentsAsync(id));
+    }
 }
