@@ -153,6 +153,28 @@ public class ServicesImportTests
     }
 
     [Fact]
+    public async Task Loading_flags_rows_without_a_name_and_refuses_a_file_over_the_per_import_limit()
+    {
+        using var host = new TestHost();
+        var csv = Path.Combine(host.Root, "people.csv");
+        await File.WriteAllTextAsync(csv, "First Name,Last Name,Business Name,Email\nMia,Wong,,mia@example.com\n,,,nobody@example.com\n");
+        using var scope = host.Services.CreateScope();
+        var workflow = scope.ServiceProvider.GetRequiredService<IImportWorkflowService>();
+
+        var state = await workflow.LoadFileAsync(csv);
+        Assert.Equal("Mia Wong", state.BusinessRecords[0].BusinessName);
+        Assert.Equal((2, 1, 1), (state.Validation!.TotalRecords, state.Validation.ValidRecords, state.Validation.ErrorRecords));
+
+        var preferences = host.Services.GetRequiredService<GARNODOR.Services.Settings.IUserPreferencesService>();
+        var settings = await preferences.LoadAsync();
+        settings.MaxRecordsPerImport = 1;
+        await preferences.SaveAsync(settings);
+        state = await workflow.LoadFileAsync(csv);
+        Assert.False(state.Inspection!.IsSupported);
+        Assert.Null(state.Preview);
+    }
+
+    [Fact]
     public async Task Csv_reader_keeps_quoted_delimiters_quotes_and_line_breaks_and_skips_blank_lines()
     {
         var path = Path.GetTempFileName();
