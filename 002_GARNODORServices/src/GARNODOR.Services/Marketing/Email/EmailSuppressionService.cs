@@ -17,14 +17,9 @@ public class EmailSuppressionService : IEmailSuppressionService
         return await suppressionRepository.GetAllAsync(cancellationToken);
     }
 
-    public async Task AddAsync(string email, string reason, CancellationToken cancellationToken = default)
+    public Task AddAsync(string email, string reason, CancellationToken cancellationToken = default)
     {
-        var trimmed = (email ?? "").Trim();
-        if (!EmailAddressValidator.IsPlausible(trimmed))
-            throw new ArgumentException($"\"{trimmed}\" is not a complete email address.", nameof(email));
-
-        if (!await suppressionRepository.IsSuppressedAsync(trimmed, cancellationToken))
-            await suppressionRepository.AddAsync(trimmed, reason, cancellationToken);
+        return suppressionRepository.AddAsync(email, reason, cancellationToken);
     }
 
     public async Task<SuppressionBulkAddResult> AddManyAsync(

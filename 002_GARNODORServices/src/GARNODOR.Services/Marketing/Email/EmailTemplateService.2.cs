@@ -19,11 +19,6 @@ public class EmailTemplateService : IEmailTemplateService
 
     public Task<EmailTemplate> SaveAsync(EmailTemplate template, CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(template);
-        if (string.IsNullOrWhiteSpace(template.Name))
-            throw new ArgumentException("Template name is required.", nameof(template));
-
-        template.UpdatedAt = DateTime.UtcNow;
         return templateRepository.SaveAsync(template, cancellationToken);
     }
 
