@@ -16,12 +16,15 @@ using GARNODOR.Services.Importing.Preview;
 using GARNODOR.Services.Importing.Records;
 using GARNODOR.Services.Importing.Validation;
 using GARNODOR.Services.Importing.Workflow;
+using GARNODOR.Services.Licensing;
 using GARNODOR.Services.Marketing;
 using GARNODOR.Services.Marketing.DirectMail;
+using GARNODOR.Services.Marketing.Email;
 using GARNODOR.Services.Opportunities;
 using GARNODOR.Services.Reporting;
 using GARNODOR.Services.Segmentation;
 using GARNODOR.Services.Settings;
+using GARNODOR.Services.Updates;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 
@@ -93,6 +96,17 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IReportEmailSenderService, ReportEmailSenderService>();
 
         // E-mail, licence, tracking and updates.
+        services.AddSingleton<ISmtpSettingsService, SmtpSettingsService>();
+        services.AddSingleton<IMicrosoftMailSignInService, MicrosoftMailSignInService>();
+        services.AddSingleton<IEmailDeliveryService, EmailDeliveryService>();
+        services.AddSingleton<ILicenseService, LicenseService>();
+        services.AddSingleton<IUpdateCheckService, UpdateCheckService>();
+        services.AddSingleton<ITrackingAutoSyncService, TrackingAutoSyncService>();
+        services.AddSingleton<IScheduledCampaignDispatcherService, ScheduledCampaignDispatcherService>();
+        services.AddScoped<IEmailTemplateService, EmailTemplateService>();
+        services.AddScoped<IEmailSuppressionService, EmailSuppressionService>();
+        services.AddScoped<IBulkEmailService, BulkEmailService>();
+        services.AddScoped<ITrackingSyncService, TrackingSyncService>();
 
         return services;
     }
