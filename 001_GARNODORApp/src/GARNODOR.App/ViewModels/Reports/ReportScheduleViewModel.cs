@@ -55,6 +55,7 @@ public sealed class ReportScheduleViewModel : AsyncOperationViewModel
             var time = DateTime.Today.AddHours(h);
             return time.ToString("h:mm tt");
         }).ToList();
+        DateRangePresetOptions = ReportDateRangePresets.Options;
         SendHistoryPageItems = [];
 
         SaveCommand = new RelayCommand(async _ => await SaveAsync());
