@@ -1,11 +1,13 @@
 using ClosedXML.Excel;
 using GARNODOR.Core.Crm;
 using GARNODOR.Core.Entities;
+using GARNODOR.Core.Marketing;
 using GARNODOR.Core.Reporting;
 using GARNODOR.Data;
 using GARNODOR.Services.Businesses;
 using GARNODOR.Services.Crm;
 using GARNODOR.Services.Export;
+using GARNODOR.Services.Marketing.Email;
 using GARNODOR.Services.Opportunities;
 using GARNODOR.Services.Reporting;
 using Microsoft.EntityFrameworkCore;
@@ -35,6 +37,25 @@ public class ReportsTests
             BusinessId = businessId, Name = name, Stage = stage, EstimatedValue = value, AssignedUser = rep,
             WonAt = stage == OpportunityStages.Won ? closedAt : null, LostAt = stage == OpportunityStages.Lost ? closedAt : null,
         }, rep);
+
+    /// <summary>Exports a report's rows as its view model does and reads both files back.</summary>
+    private static async Task CheckExportAsync<T>(IServiceProvider services, string root, string displayName, IReadOnlyList<T> rows, IReadOnlyList<ExportColumn<T>> columns)
+    {
+        var export = services.GetRequiredService<IDataExportService>();
+        Assert.NotEmpty(rows);
+        var csv = Path.Combine(root, displayName.Replace('/', '-') + ".csv");
+        var xlsx = Path.ChangeExtension(csv, ".xlsx");
+        await export.ExportToCsvAsync(rows, columns, csv);
+        await export.ExportToExcelAsync(rows, columns, xlsx, displayName);
+
+        var lines = await File.ReadAllLinesAsync(csv);
+        Assert.Equal(string.Join(",", columns.Select(c => c.Header.Contains(',') ? $"\"{c.Header}\"" : c.Header)), lines[0]);
+        Assert.Equal(rows.Count + 1, lines.Length);
+        using var workbook = new XLWorkbook(xlsx);
+        var sheet = workbook.Worksheets.Single();
+        Assert.Equal(columns.Select(c => c.Header), sheet.Row(1).Cells(1, columns.Count).Select(c => c.GetString()));
+        Assert.Equal(rows.Count + 1, sheet.LastRowUsed()!.RowNumber());
+    }
 
     [Fact]
     public async Task Pipeline_velocity_counts_days_in_the_pipeline_and_since_entering_the_recorded_stage()
@@ -110,6 +131,28 @@ public class ReportsTests
             [(new DateTime(2026, 3, 1), 1, 500m, 1, 200m, 50.0), (new DateTime(2026, 5, 1), 1, 700m, 0, 0m, 100.0)],
             all.Select(r => (r.MonthStart, r.WonCount, r.WonValue, r.LostCount, r.LostValue, r.WinRatePercent)));
         Assert.Equal(new DateTime(2026, 5, 1), Assert.Single(fromApril).MonthStart);
+    }
+
+    [Fact]
+    public async Task Campaign_performance_counts_each_campaigns_sends_suppressions_and_opens()
+    {
+        using var host = await MailTestKit.StartAsync();
+        using var smtp = MailTestKit.StartSmtp();
+        await MailTestKit.ConfigureSmtpAsync(host, smtp);
+        using var scope = host.Services.CreateScope();
+        var businesses = await MailTestKit.AddBusinessesAsync(scope, ("Alpha", "a@x.test"), ("Beta", "b@x.test"), ("Gamma", "g@x.test"));
+        await scope.ServiceProvider.GetRequiredService<IEmailSuppressionService>().AddAsync("g@x.test", "Bounced");
+        var bulk = scope.ServiceProvider.GetRequiredService<IBulkEmailService>();
+        var campaign = await bulk.CreateCampaignAsync("Spring", "Hi", "<p>Hi</p>" + UnsubscribeLink.FooterInstruction(), null, await bulk.PrepareRecipientsAsync(businesses));
+        await bulk.SendCampaignAsync(campaign.Id, null, "ana");
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        await db.EmailCampaignRecipients.Where(r => r.Email == "a@x.test").ExecuteUpdateAsync(s => s.SetProperty(r => r.OpenCount, 2));
+
+        var row = Assert.Single(await scope.ServiceProvider.GetRequiredService<ICampaignPerformanceReportService>().GetRowsAsync(null, null));
+
+        Assert.Equal(("Spring", "Completed", 3, 2, 0, 1, 1, 50.0),
+            (row.CampaignName, row.Status, row.TotalRecipients, row.SentCount, row.FailedCount, row.SuppressedCount, row.OpenedCount, row.OpenRatePercent));
+        await CheckExportAsync(scope.ServiceProvider, host.Root, "Campaign Performance", [row], CampaignPerformanceExportColumns.All);
     }
 
     [Fact]
@@ -221,35 +264,14 @@ public class ReportsTests
         await DealAsync(services, ids[0], "Won deal", OpportunityStages.Won, 500, "ana", Now);
         var crm = services.GetRequiredService<IBusinessCrmService>();
         await crm.AddFollowUpAsync(ids[0], FollowUpTypes.Call, "Call back", "", Now.AddDays(1), "ana");
-        var export = services.GetRequiredService<IDataExportService>();
-        var folder = Path.Combine(host.Root, "Exports");
-        Directory.CreateDirectory(folder);
-
-        async Task CheckAsync<T>(string displayName, IReadOnlyList<T> rows, IReadOnlyList<ExportColumn<T>> columns)
-        {
-            Assert.NotEmpty(rows);
-            var csv = Path.Combine(folder, displayName.Replace('/', '-') + ".csv");
-            var xlsx = Path.ChangeExtension(csv, ".xlsx");
-            await export.ExportToCsvAsync(rows, columns, csv);
-            await export.ExportToExcelAsync(rows, columns, xlsx, displayName);
-
-            var lines = await File.ReadAllLinesAsync(csv);
-            Assert.Equal(string.Join(",", columns.Select(c => c.Header.Contains(',') ? $"\"{c.Header}\"" : c.Header)), lines[0]);
-            Assert.Equal(rows.Count + 1, lines.Length);
-            using var workbook = new XLWorkbook(xlsx);
-            var sheet = workbook.Worksheets.Single();
-            Assert.Equal(columns.Select(c => c.Header), sheet.Row(1).Cells(1, columns.Count).Select(c => c.GetString()));
-            Assert.Equal(rows.Count + 1, sheet.LastRowUsed()!.RowNumber());
-        }
-
-        await CheckAsync("Pipeline Velocity", await services.GetRequiredService<IPipelineVelocityReportService>().GetRowsAsync(null, null), PipelineVelocityExportColumns.All);
-        await CheckAsync("Sales Rep Performance", await services.GetRequiredService<ISalesRepPerformanceReportService>().GetRowsAsync(null, null), SalesRepPerformanceExportColumns.All);
-        await CheckAsync("Won/Lost Monthly Trend", await services.GetRequiredService<IWonLostMonthlyTrendReportService>().GetRowsAsync(null, null), WonLostMonthlyTrendExportColumns.All);
-        await CheckAsync("Rep Productivity", await services.GetRequiredService<IRepProductivityReportService>().GetRowsAsync(null, null), RepProductivityExportColumns.All);
-        await CheckAsync("Data Completeness", await services.GetRequiredService<IDataCompletenessReportService>().GetRowsAsync(null, null), DataCompletenessExportColumns.All);
-        await CheckAsync("Source & Channel Breakdown", await services.GetRequiredService<ISourceChannelReportService>().GetRowsAsync(null, null), SourceChannelExportColumns.All);
-        await CheckAsync("Follow-up Compliance", await services.GetRequiredService<IFollowUpComplianceReportService>().GetRowsAsync(null, null), FollowUpComplianceExportColumns.All);
-        await CheckAsync("Stale Businesses", await services.GetRequiredService<IStaleBusinessesReportService>().GetRowsAsync(null, null, 30), StaleBusinessesExportColumns.All);
+        await CheckExportAsync(services, host.Root, "Pipeline Velocity", await services.GetRequiredService<IPipelineVelocityReportService>().GetRowsAsync(null, null), PipelineVelocityExportColumns.All);
+        await CheckExportAsync(services, host.Root, "Sales Rep Performance", await services.GetRequiredService<ISalesRepPerformanceReportService>().GetRowsAsync(null, null), SalesRepPerformanceExportColumns.All);
+        await CheckExportAsync(services, host.Root, "Won/Lost Monthly Trend", await services.GetRequiredService<IWonLostMonthlyTrendReportService>().GetRowsAsync(null, null), WonLostMonthlyTrendExportColumns.All);
+        await CheckExportAsync(services, host.Root, "Rep Productivity", await services.GetRequiredService<IRepProductivityReportService>().GetRowsAsync(null, null), RepProductivityExportColumns.All);
+        await CheckExportAsync(services, host.Root, "Data Completeness", await services.GetRequiredService<IDataCompletenessReportService>().GetRowsAsync(null, null), DataCompletenessExportColumns.All);
+        await CheckExportAsync(services, host.Root, "Source & Channel Breakdown", await services.GetRequiredService<ISourceChannelReportService>().GetRowsAsync(null, null), SourceChannelExportColumns.All);
+        await CheckExportAsync(services, host.Root, "Follow-up Compliance", await services.GetRequiredService<IFollowUpComplianceReportService>().GetRowsAsync(null, null), FollowUpComplianceExportColumns.All);
+        await CheckExportAsync(services, host.Root, "Stale Businesses", await services.GetRequiredService<IStaleBusinessesReportService>().GetRowsAsync(null, null, 30), StaleBusinessesExportColumns.All);
     }
 
     [Theory]
