@@ -42,6 +42,7 @@ public class LicenseTrackingUpdateTests
         Assert.True(result.Success, result.Message);
         Assert.Equal((1, 1), (result.NewOpensRecorded, result.NewUnsubscribesRecorded));
         var recipient = Assert.Single(await bulk.GetRecipientsAsync(campaign.Id));
+        Assert.Equal(1, recipient.OpenCount);
         Assert.Equal(recipient.Id, Assert.Single(await bulk.GetOpenEventsAsync(campaign.Id)).RecipientId);
         var suppressed = Assert.Single(await scope.ServiceProvider.GetRequiredService<IEmailSuppressionService>().GetAllAsync());
         Assert.Equal(("alpha@bakery.test", "Unsubscribed"), (suppressed.Email, suppressed.Reason));
