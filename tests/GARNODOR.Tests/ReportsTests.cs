@@ -114,23 +114,36 @@ public class ReportsTests
     }
 
     [Fact]
-    public async Task Won_lost_trend_groups_closed_deals_by_the_month_they_closed_in()
+    public async Task Won_lost_trend_groups_closed_deals_by_the_local_month_they_closed_in()
     {
-        var (host, services, ids) = await StartAsync(new Business { BusinessName = "Alder Books" });
-        using var _ = host;
-        await DealAsync(services, ids[0], "W1", OpportunityStages.Won, 500, "ana", new DateTime(2026, 3, 15, 12, 0, 0));
-        await DealAsync(services, ids[0], "L1", OpportunityStages.Lost, 200, "ana", new DateTime(2026, 3, 31, 12, 0, 0));
-        await DealAsync(services, ids[0], "W2", OpportunityStages.Won, 700, "ana", new DateTime(2026, 5, 2, 12, 0, 0));
-        await DealAsync(services, ids[0], "Open", OpportunityStages.Proposal, 900, "ana");
-        var report = services.GetRequiredService<IWonLostMonthlyTrendReportService>();
+        // UTC+14: a deal closed at noon UTC on 31 March closed on 1 April here.
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Pacific/Kiritimati");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var (host, services, ids) = await StartAsync(new Business { BusinessName = "Alder Books" });
+            using var _ = host;
+            await DealAsync(services, ids[0], "W1", OpportunityStages.Won, 500, "ana", new DateTime(2026, 3, 15, 12, 0, 0));
+            await DealAsync(services, ids[0], "L1", OpportunityStages.Lost, 150, "ana", new DateTime(2026, 3, 20, 12, 0, 0));
+            await DealAsync(services, ids[0], "L2", OpportunityStages.Lost, 200, "ana", new DateTime(2026, 3, 31, 12, 0, 0));
+            await DealAsync(services, ids[0], "W2", OpportunityStages.Won, 700, "ana", new DateTime(2026, 5, 2, 12, 0, 0));
+            await DealAsync(services, ids[0], "Open", OpportunityStages.Proposal, 900, "ana");
+            var report = services.GetRequiredService<IWonLostMonthlyTrendReportService>();
 
-        var all = await report.GetRowsAsync(null, null);
-        var fromApril = await report.GetRowsAsync(new DateTime(2026, 4, 1), null);
+            var all = await report.GetRowsAsync(null, null);
+            var fromApril = await report.GetRowsAsync(new DateTime(2026, 4, 1), null);
 
-        Assert.Equal(
-            [(new DateTime(2026, 3, 1), 1, 500m, 1, 200m, 50.0), (new DateTime(2026, 5, 1), 1, 700m, 0, 0m, 100.0)],
-            all.Select(r => (r.MonthStart, r.WonCount, r.WonValue, r.LostCount, r.LostValue, r.WinRatePercent)));
-        Assert.Equal(new DateTime(2026, 5, 1), Assert.Single(fromApril).MonthStart);
+            Assert.Equal(
+                [(new DateTime(2026, 3, 1), 1, 500m, 1, 150m, 50.0), (new DateTime(2026, 4, 1), 0, 0m, 1, 200m, 0.0), (new DateTime(2026, 5, 1), 1, 700m, 0, 0m, 100.0)],
+                all.Select(r => (r.MonthStart, r.WonCount, r.WonValue, r.LostCount, r.LostValue, r.WinRatePercent)));
+            Assert.Equal([new DateTime(2026, 4, 1), new DateTime(2026, 5, 1)], fromApril.Select(r => r.MonthStart));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Fact]

@@ -41,7 +41,7 @@ public sealed class WonLostMonthlyTrendReportService(IOpportunityService opportu
         cancellationToken.ThrowIfCancellationRequested();
 
         return filtered
-            .GroupBy(x => new DateTime(x.ClosedAt.Year, x.ClosedAt.Month, 1))
+            .GroupBy(x => new DateTime(x.ClosedAt.ToLocalTime().Year, x.ClosedAt.ToLocalTime().Month, 1))
             .Select(BuildRow)
             .OrderBy(r => r.MonthStart)
             .ToList();
