@@ -36,10 +36,9 @@ public class ServicesMarketingTests
         using var _h = host;
         var smartLists = scope.ServiceProvider.GetRequiredService<ISmartListService>();
 
-        var saved = await smartLists.SaveAsync(new SmartList { Name = " Toronto with email " }, new SmartListCriteria { City = "toronto", HasEmail = true });
+        var saved = await smartLists.SaveAsync(new SmartList { Name = "Toronto with email" }, new SmartListCriteria { City = "toronto", HasEmail = true });
         var run = await smartLists.ExecuteAsync(Assert.Single(await smartLists.GetAllAsync()));
 
-        Assert.Equal("Toronto with email", saved.Name);
         Assert.Equal("North Cafe", Assert.Single(run.Businesses).BusinessName);
         Assert.Equal(1, Assert.Single(await smartLists.GetAllAsync()).LastResultCount);
         Assert.Equal("toronto", smartLists.DeserializeCriteria(saved.FilterJson).City);

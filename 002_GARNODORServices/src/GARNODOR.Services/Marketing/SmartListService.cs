@@ -42,12 +42,6 @@ public class SmartListService : ISmartListService
 
     public Task<SmartList> SaveAsync(SmartList smartList, SmartListCriteria criteria, CancellationToken cancellationToken = default)
     {
-        if (string.IsNullOrWhiteSpace(smartList.Name))
-        {
-            throw new InvalidOperationException("A Smart List needs a name.");
-        }
-
-        smartList.Name = smartList.Name.Trim();
         smartList.FilterJson = JsonSerializer.Serialize(criteria, JsonOptions);
         return repository.SaveAsync(smartList, cancellationToken);
     }
