@@ -270,13 +270,14 @@ public class ReportsTests
     }
 
     [Fact]
-    public async Task Each_reports_rows_export_to_csv_and_excel_with_its_columns()
+    public async Task Report_rows_export_to_csv_and_excel_with_each_reports_columns()
     {
         var (host, services, ids) = await StartAsync(new Business { BusinessName = "Alder Books" }, new Business { BusinessName = "Idle", CreatedAt = Now.AddDays(-60) });
         using var _ = host;
         await DealAsync(services, ids[0], "Won deal", OpportunityStages.Won, 500, "ana", Now);
         var crm = services.GetRequiredService<IBusinessCrmService>();
         await crm.AddFollowUpAsync(ids[0], FollowUpTypes.Call, "Call back", "", Now.AddDays(1), "ana");
+
         await CheckExportAsync(services, host.Root, "Pipeline Velocity", await services.GetRequiredService<IPipelineVelocityReportService>().GetRowsAsync(null, null), PipelineVelocityExportColumns.All);
         await CheckExportAsync(services, host.Root, "Sales Rep Performance", await services.GetRequiredService<ISalesRepPerformanceReportService>().GetRowsAsync(null, null), SalesRepPerformanceExportColumns.All);
         await CheckExportAsync(services, host.Root, "Won/Lost Monthly Trend", await services.GetRequiredService<IWonLostMonthlyTrendReportService>().GetRowsAsync(null, null), WonLostMonthlyTrendExportColumns.All);
