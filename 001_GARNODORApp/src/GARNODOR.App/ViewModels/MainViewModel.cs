@@ -422,6 +422,7 @@ public class MainViewModel : ViewModelBase
             new AsyncRelayCommand(async parameter => await ExecuteCommandPaletteItemAsync(
                 parameter as CommandPaletteItemViewModel));
         ToggleSidebarCommand = new RelayCommand(_ => IsSidebarCollapsed = !IsSidebarCollapsed);
+        ClearNotificationsCommand = new RelayCommand(_ => notificationCenterService.Clear());
         OpenUpdateDownloadCommand = new RelayCommand(_ => OpenUpdateDownload());
         // Backs the update bar's close (x); the bar stays hidden for the rest of the session.
         DismissUpdateBannerCommand = new RelayCommand(_ =>
@@ -520,6 +521,11 @@ public class MainViewModel : ViewModelBase
     public ReportsViewModel Reports { get; }
 
     public UsersViewModel Users { get; }
+
+    /// <summary>The session's notifications, newest first, listed beside the page.</summary>
+    public ObservableCollection<AppNotification> Notifications => notificationCenterService.Notifications;
+
+    public ICommand ClearNotificationsCommand { get; }
 
     public ICommand OpenCommandPaletteCommand { get; }
     public ICommand CloseCommandPaletteCommand { get; }
