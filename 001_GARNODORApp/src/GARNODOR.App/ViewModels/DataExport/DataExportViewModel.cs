@@ -5,6 +5,7 @@ using GARNODOR.App.Commands;
 using GARNODOR.App.Services;
 using GARNODOR.Core.Crm;
 using GARNODOR.Core.Entities;
+using GARNODOR.Core.Reporting;
 using GARNODOR.Services.Businesses;
 using GARNODOR.Services.Crm;
 using GARNODOR.Services.Export;
@@ -244,12 +245,15 @@ public class DataExportViewModel : AsyncOperationViewModel
             : dataExportService.ExportToCsvAsync(items, columns, filePath);
 
     private async Task<List<BusinessActivity>> LoadActivitiesAsync(CancellationToken token)
-        => await crmService.SearchActivitiesAsync(new ActivityQuery
+    {
+        var (fromUtc, toUtc) = ReportDateRange.ToUtcBounds(FromDate, ToDate);
+        return await crmService.SearchActivitiesAsync(new ActivityQuery
         {
-            FromUtc = FromDate,
-            ToUtc = ToDate,
+            FromUtc = fromUtc,
+            ToUtc = toUtc,
             Take = int.MaxValue,
         }, token);
+    }
 
     private async Task FillPipelineValuesAsync(List<Business> businesses)
     {
