@@ -32,7 +32,7 @@ public class LicenseTrackingUpdateTests
         var campaign = await bulk.CreateCampaignAsync("Spring", "News", "<p>Hi</p>" + Core.Marketing.UnsubscribeLink.FooterInstruction(), null, prepared);
         await bulk.SendCampaignAsync(campaign.Id, null, "tester");
 
-        var html = MailTestKit.Parse(Assert.Single(smtp.ReceivedEmail)).HtmlBody;
+        var html = MailTestKit.Parse(Assert.Single(smtp.ReceivedEmail)).HtmlBody ?? "";
         using var http = new HttpClient();
         (await http.GetAsync(Regex.Match(html, "src=\"([^\"]+\\.gif)\"").Groups[1].Value)).EnsureSuccessStatusCode();
         (await http.PostAsync(Regex.Match(html, "href=\"([^\"]+/u/[^\"]+)\"").Groups[1].Value, null)).EnsureSuccessStatusCode();

@@ -86,7 +86,7 @@ public class UpdateCheckService : IUpdateCheckService
             Directory.CreateDirectory(AppEditionInfo.DataDirectory);
             File.AppendAllLines(DismissedPath, [messageId.Trim()]);
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
         }
     }
@@ -99,7 +99,7 @@ public class UpdateCheckService : IUpdateCheckService
                 ? new HashSet<string>(File.ReadAllLines(DismissedPath).Select(l => l.Trim()), StringComparer.Ordinal)
                 : new HashSet<string>();
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             return new HashSet<string>();
         }
