@@ -19,7 +19,7 @@ public static class StandInServer
         var app = builder.Build();
         LicenseServerStandIn.Map(app);
         TrackingServerStandIn.Map(app);
-        UpdateFeedStandIn.Map(app, app.Configuration["UpdateFeed"] ?? Path.Combine(AppContext.BaseDirectory, "update-feed.json"));
+        UpdateFeedStandIn.Map(app, app.Configuration["UpdateFeed"]);
         return app;
     }
 }

@@ -1,5 +1,4 @@
-using System.Security.Cryptography;
-using System.Text;
+using GARNODOR.Core.Licensing;
 
 namespace GarnodorServer;
 
@@ -78,16 +77,16 @@ public static class TrackingServerStandIn
     }
 
     /// <summary>
-    /// The tenant of the request's license key (first 20 hex digits of SHA-256 over the trimmed,
-    /// upper-cased key, as the app builds its URLs); null (401) without both key and machine id.
+    /// The tenant of the request's license key (<see cref="TrackingTenantId"/>, as the app builds its
+    /// URLs); null (401) without both key and machine id.
     /// </summary>
     private static string? TenantOf(HttpContext http)
     {
-        var key = http.Request.Headers["X-Api-Key"].ToString().Trim().ToUpperInvariant();
+        var key = http.Request.Headers["X-Api-Key"].ToString();
         var machineId = http.Request.Headers["X-Machine-Id"].ToString();
-        if (key.Length == 0 || string.IsNullOrWhiteSpace(machineId))
+        if (string.IsNullOrWhiteSpace(key) || string.IsNullOrWhiteSpace(machineId))
             return null;
 
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)))[..20].ToLowerInvariant();
+        return TrackingTenantId.Compute(key);
     }
 }

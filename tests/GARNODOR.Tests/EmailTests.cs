@@ -6,7 +6,6 @@ using GARNODOR.Core.Licensing;
 using GARNODOR.Core.Marketing;
 using GARNODOR.Core.Settings;
 using GARNODOR.Data;
-using GARNODOR.Services;
 using GARNODOR.Services.Export;
 using GARNODOR.Services.Marketing.Email;
 using GARNODOR.Services.Reporting;
@@ -201,7 +200,7 @@ internal static class MailTestKit
 {
     public static async Task<TestHost> StartAsync()
     {
-        var host = new TestHost(services => services.AddServices());
+        var host = new TestHost();
         await host.InitializeDatabaseAsync();
         return host;
     }

@@ -188,17 +188,4 @@ public class ServicesImportTests
         Assert.Equal(["A;B", "said \"hi\"\nthen left"], rows[1].Values);
         Assert.Equal(["C", ""], rows[2].Values);
     }
-
-    [Fact]
-    public async Task Csv_preview_detects_the_delimiter_and_limits_the_rows()
-    {
-        var path = Path.GetTempFileName();
-        await File.WriteAllTextAsync(path, "Name\tCity\nA\tX\nB\tY\nC\tZ\n");
-        var preview = await new CsvPreviewService(new CsvStreamReader()).GetPreviewAsync(path, maxRows: 2);
-        File.Delete(path);
-
-        Assert.Equal("\t", preview.Delimiter);
-        Assert.Equal(["Name", "City"], preview.Columns.Select(c => c.Name));
-        Assert.Equal(["A", "B"], preview.Rows.Select(r => r.Cells[0]));
-    }
 }

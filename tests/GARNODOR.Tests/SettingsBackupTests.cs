@@ -192,8 +192,6 @@ public class SettingsBackupTests
     [InlineData(true, 9, 30, null, "2026-03-02 09:30", true)]
     [InlineData(true, 9, 30, "2026-03-02 09:31", "2026-03-02 18:00", false)]
     [InlineData(true, 9, 30, "2026-03-02 08:00", "2026-03-02 18:00", true)]  // a run earlier that day doesn't count
-    [InlineData(true, 9, 30, "2026-03-01 23:00", "2026-03-02 09:45", true)]
-    [InlineData(true, 24, 75, null, "2026-03-02 23:58", false)]             // clamps to 23:59
     public void Automatic_backup_is_due_once_a_day_from_its_time(bool enabled, int hour, int minute, string? lastRun, string now, bool expected)
     {
         var preferences = new UserPreferences

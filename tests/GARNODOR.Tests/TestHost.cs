@@ -16,7 +16,7 @@ namespace GARNODOR.Tests;
 /// </summary>
 public sealed class TestHost : IDisposable
 {
-    public TestHost(Action<IServiceCollection>? configure = null)
+    public TestHost()
     {
         Root = Path.Combine(Path.GetTempPath(), "garnodor-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Root); // GetFolderPath gives "" for a folder that doesn't exist
@@ -27,7 +27,6 @@ public sealed class TestHost : IDisposable
         services.AddLogging();
         services.AddServices();
         services.AddData();
-        configure?.Invoke(services);
         Services = services.BuildServiceProvider();
     }
 

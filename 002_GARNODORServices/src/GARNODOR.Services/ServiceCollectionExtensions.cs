@@ -1,6 +1,4 @@
-using GARNODOR.Core.Search;
 using GARNODOR.Services.Businesses;
-using GARNODOR.Services.Common;
 using GARNODOR.Services.Crm;
 using GARNODOR.Services.DataStudio;
 using GARNODOR.Services.Diagnostics;
@@ -11,7 +9,6 @@ using GARNODOR.Services.Importing.Csv;
 using GARNODOR.Services.Importing.Duplicates;
 using GARNODOR.Services.Importing.Excel;
 using GARNODOR.Services.Importing.Mapping;
-using GARNODOR.Services.Importing.Pipeline;
 using GARNODOR.Services.Importing.Preview;
 using GARNODOR.Services.Importing.Records;
 using GARNODOR.Services.Importing.Validation;
@@ -26,7 +23,6 @@ using GARNODOR.Services.Segmentation;
 using GARNODOR.Services.Settings;
 using GARNODOR.Services.Updates;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace GARNODOR.Services;
 
@@ -40,8 +36,6 @@ public static class ServiceCollectionExtensions
     public static IServiceCollection AddServices(this IServiceCollection services)
     {
         services.AddHttpClient();
-        services.TryAddSingleton<ISearchNormalizationService, SearchNormalizationService>();
-        services.AddSingleton<IClock, SystemClock>();
 
         // Settings, identity and background dispatchers.
         services.AddSingleton<IUserPreferencesService, JsonUserPreferencesService>();
@@ -74,7 +68,6 @@ public static class ServiceCollectionExtensions
         services.AddTransient<ICsvStreamReader, CsvStreamReader>();
         services.AddTransient<ICsvPreviewProvider, CsvPreviewService>();
         services.AddTransient<IImportPreviewService, ImportPreviewService>();
-        services.AddTransient<IImportPipelineService, ImportPipelineService>();
         services.AddTransient<IColumnMappingService, ColumnMappingService>();
         services.AddTransient<IBusinessRecordBuilder, BusinessRecordBuilder>();
         services.AddTransient<IImportValidationService, ImportValidationService>();

@@ -55,8 +55,6 @@ public class AppDbContext : DbContext
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
-        modelBuilder.Entity<Business>().Ignore(x => x.PipelineValue);
-
         modelBuilder.Entity<BusinessNote>().HasOne<Business>().WithMany().HasForeignKey(x => x.BusinessId);
         modelBuilder.Entity<BusinessDocument>().HasOne<Business>().WithMany().HasForeignKey(x => x.BusinessId);
         modelBuilder.Entity<BusinessKeyDate>().HasOne<Business>().WithMany().HasForeignKey(x => x.BusinessId);

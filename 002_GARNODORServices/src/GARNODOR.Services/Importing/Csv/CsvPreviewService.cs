@@ -13,8 +13,6 @@ public interface ICsvPreviewProvider
 /// </summary>
 public class CsvPreviewService : ICsvPreviewProvider
 {
-    private static readonly string[] Delimiters = { ",", "\t", ";", "|" };
-
     private readonly ICsvStreamReader csvStreamReader;
 
     public CsvPreviewService(ICsvStreamReader csvStreamReader)
@@ -44,7 +42,7 @@ public class CsvPreviewService : ICsvPreviewProvider
             return result;
         }
 
-        result.Delimiter = Delimiters.OrderByDescending(d => headerLine.Split(d).Length).First();
+        result.Delimiter = FileInspectionService.DetectDelimiter(headerLine);
 
         await foreach (CsvStreamRecord row in csvStreamReader.ReadAsync(filePath, result.Delimiter))
         {

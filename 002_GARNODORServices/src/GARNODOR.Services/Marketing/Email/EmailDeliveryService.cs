@@ -59,9 +59,6 @@ public class EmailDeliveryService : IEmailDeliveryService
         CancellationToken cancellationToken,
         params IReadOnlyList<EmailAttachment> attachments)
     {
-        if (toEmails.Count == 0)
-            throw new ArgumentException("At least one recipient is required.", nameof(toEmails));
-
         var to = toEmails.Select(e => MailboxAddress.Parse(e.Trim())).ToList();
         return SendCoreAsync(settings, to, subject, html, null, attachments, cancellationToken);
     }
@@ -121,9 +118,6 @@ public class EmailDeliveryService : IEmailDeliveryService
 
     private async Task<SmtpClient> ConnectAsync(SmtpSettings settings, CancellationToken cancellationToken)
     {
-        if (string.IsNullOrWhiteSpace(settings.Host))
-            throw new InvalidOperationException("No outgoing mail server (SMTP host) is set.");
-
         var host = settings.Host.Trim();
         var client = new SmtpClient { Timeout = TimeoutMilliseconds };
         try

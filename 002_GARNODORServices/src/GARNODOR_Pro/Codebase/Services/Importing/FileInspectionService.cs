@@ -117,7 +117,7 @@ public class FileInspectionService : IFileInspectionService
         return reader.CurrentEncoding;
     }
 
-    private static string DetectDelimiter(string line)
+    internal static string DetectDelimiter(string line)
     {
         string[] delimiters =
         {
