@@ -49,7 +49,7 @@ public class LicenseTrackingUpdateTests
     }
 
     [Fact]
-    public async Task License_server_refusal_wins_over_the_cache_and_only_a_recent_yes_covers_an_outage()
+    public async Task License_is_refused_by_the_server_and_a_cached_license_does_not_pass_without_it()
     {
         using var host = await MailTestKit.StartAsync();
         var license = host.Services.GetRequiredService<ILicenseService>();
@@ -63,15 +63,14 @@ public class LicenseTrackingUpdateTests
             var status = await license.GetStatusAsync();
             Assert.Equal((false, LicenseCheckOutcome.NotActivated), (status.Success, status.Outcome));
 
-            WriteSnapshot(DateTime.UtcNow.AddDays(-1));
+            WriteSnapshot();
             Assert.Equal(LicenseCheckOutcome.Rejected, (await license.GetStatusAsync()).Outcome);
             Assert.Null(await license.GetCachedLicenseAsync());
 
             await server.DisposeAsync();
-            WriteSnapshot(DateTime.UtcNow.AddDays(-1));
-            Assert.True((await license.GetStatusAsync()).Success);
-            WriteSnapshot(DateTime.UtcNow.AddDays(-30));
-            Assert.Equal(LicenseCheckOutcome.OfflineGraceExpired, (await license.GetStatusAsync()).Outcome);
+            WriteSnapshot();
+            var offline = await license.GetStatusAsync();
+            Assert.Equal((false, LicenseCheckOutcome.OfflineGraceExpired), (offline.Success, offline.Outcome));
         }
         finally
         {
@@ -103,12 +102,12 @@ public class LicenseTrackingUpdateTests
         Assert.False((await updates.CheckUpgradeOfferAsync(1))!.Available);
     }
 
-    private static void WriteSnapshot(DateTime lastValidatedUtc) =>
+    /// <summary>A licence cache as an earlier activation would leave it.</summary>
+    private static void WriteSnapshot() =>
         File.WriteAllText(Path.Combine(AppEditionInfo.DataDirectory, "license.json"), JsonSerializer.Serialize(new
         {
             licenseKey = "ABCD-EFGH-IJKL",
             license = new { customerName = "Alpha Bakery", edition = "Pro" },
-            lastValidatedUtc
         }));
 
     /// <summary>The stand-in server started in this process on a free port of 127.0.0.1.</summary>

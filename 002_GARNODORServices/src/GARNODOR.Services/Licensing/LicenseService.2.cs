@@ -6,16 +6,13 @@ namespace GARNODOR.Services.Licensing;
 
 /// <summary>
 /// Client of the license server (<see cref="ServerUrl"/>): activates this computer's key, re-checks
-/// it, releases it, and keeps the last validated license (license.json) so a short spell offline
-/// doesn't stop work. Only the server's yes activates; the cached license counts only while the
-/// server can't be reached and the last yes is within <see cref="OfflineGrace"/>.
+/// it, releases it, and keeps the key and the last license the server confirmed (license.json) for
+/// display. Only the server's yes passes the check: when it can't be reached, the check fails.
 /// </summary>
 public class LicenseService : ILicenseService
 {
     /// <summary>Environment variable naming another license server, e.g. the stand-in on this machine.</summary>
     public const string ServerUrlVariable = "GARNODOR_LICENSE_SERVER_URL";
-
-    private static readonly TimeSpan OfflineGrace = TimeSpan.FromDays(14);
 
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 
@@ -31,7 +28,7 @@ public class LicenseService : ILicenseService
     }
 
     /// <summary>The license server in use: <see cref="LicenseServerConfig.BaseUrl"/> unless <see cref="ServerUrlVariable"/> is set.</summary>
-    public static string ServerUrl =>
+    private static string ServerUrl =>
         (Environment.GetEnvironmentVariable(ServerUrlVariable) is { Length: > 0 } url ? url : LicenseServerConfig.BaseUrl).TrimEnd('/');
 
     private static string CachePath => Path.Combine(AppEditionInfo.DataDirectory, "license.json");
@@ -51,7 +48,6 @@ public class LicenseService : ILicenseService
         if (reply.License is { } license)
         {
             cache.License = license;
-            cache.LastValidatedUtc = DateTime.UtcNow;
             await SaveCacheAsync(cache, cancellationToken);
             return LicenseCheckResult.SuccessResult(license);
         }
@@ -59,19 +55,8 @@ public class LicenseService : ILicenseService
         if (reply.Refused)
         {
             cache.License = null;
-            cache.LastValidatedUtc = null;
             await SaveCacheAsync(cache, cancellationToken);
             return LicenseCheckResult.Failure(LicenseCheckOutcome.Rejected, reply.Message);
-        }
-
-        var now = DateTime.UtcNow;
-        if (cache.License is { } cached
-            && cache.LastValidatedUtc is { } validated
-            && validated <= now && now - validated <= OfflineGrace
-            && !(cached.ExpiresAtUtc < now))
-        {
-            return LicenseCheckResult.SuccessResult(cached,
-                "Licensed. The license server couldn't be reached, so the last successful check is used.");
         }
 
         return LicenseCheckResult.Failure(LicenseCheckOutcome.OfflineGraceExpired,
@@ -80,10 +65,7 @@ public class LicenseService : ILicenseService
 
     public async Task<LicenseCheckResult> ActivateAsync(string licenseKey, CancellationToken cancellationToken = default)
     {
-        var key = (licenseKey ?? "").Trim();
-        if (key.Length == 0)
-            return LicenseCheckResult.Failure(LicenseCheckOutcome.NotActivated, "Enter your license key.");
-
+        var key = licenseKey.Trim();
         var reply = await CallServerAsync("activate", key, cancellationToken);
         if (reply.License is not { } license)
         {
@@ -91,7 +73,7 @@ public class LicenseService : ILicenseService
                 reply.Refused ? LicenseCheckOutcome.Rejected : LicenseCheckOutcome.NotActivated, reply.Message);
         }
 
-        await SaveCacheAsync(new LicenseCache { LicenseKey = key, License = license, LastValidatedUtc = DateTime.UtcNow }, cancellationToken);
+        await SaveCacheAsync(new LicenseCache { LicenseKey = key, License = license }, cancellationToken);
         return LicenseCheckResult.SuccessResult(license, "Activated.");
     }
 
@@ -250,6 +232,5 @@ public class LicenseService : ILicenseService
     {
         public string LicenseKey { get; set; } = "";
         public LicenseInfo? License { get; set; }
-        public DateTime? LastValidatedUtc { get; set; }
     }
 }
