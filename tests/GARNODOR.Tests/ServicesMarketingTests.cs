@@ -143,7 +143,6 @@ public class ServicesMarketingTests
         Assert.Equal((DirectMailCampaignStatus.Completed, 1, 3), (saved!.Status, saved.ExportedCount, saved.SkippedCount));
         Assert.Equal(DirectMailRecipientStatus.Exported, Assert.Single(await directMail.GetRecipientsAsync(campaign.Id)).Status);
         Assert.True(await directMail.CampaignNameExistsAsync("spring mailer "));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => directMail.CreateCampaignAsync("Spring Mailer", null, prepared, "ana"));
 
         var again = await directMail.PrepareRecipientsAsync(businesses, includeAlreadyMailed: false);
         Assert.Equal((0, 1), (again.Mailable.Count, again.AlreadyMailedThisRunCount));

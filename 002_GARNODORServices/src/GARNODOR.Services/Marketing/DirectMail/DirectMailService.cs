@@ -120,16 +120,6 @@ public class DirectMailService : IDirectMailService
         string? createdBy,
         CancellationToken cancellationToken = default)
     {
-        if (string.IsNullOrWhiteSpace(name))
-        {
-            throw new InvalidOperationException("Enter a campaign name.");
-        }
-
-        if (await repository.CampaignNameExistsAsync(name.Trim(), cancellationToken))
-        {
-            throw new InvalidOperationException($"A campaign named \"{name.Trim()}\" already exists.");
-        }
-
         var recipients = prepared.Mailable
             .Select(business => new DirectMailCampaignRecipient
             {
