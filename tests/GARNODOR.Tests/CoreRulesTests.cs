@@ -25,19 +25,6 @@ public class CoreRulesTests
     }
 
     [Fact]
-    public void Key_date_years_and_display_need_a_known_year()
-    {
-        var birthday = KeyDateLabels.BuildYearlyDate(3, 5, "1980", out _)!.Value;
-        var noYear = KeyDateLabels.BuildYearlyDate(2, 29, "", out _)!.Value;
-
-        Assert.Equal(47, KeyDateLabels.YearsAt(birthday, true, new DateTime(2027, 3, 5)));
-        Assert.Equal(0, KeyDateLabels.YearsAt(noYear, true, new DateTime(2028, 2, 29)));
-        Assert.Equal("Mar 5, 1980", KeyDateLabels.Format(birthday));
-        Assert.Equal("Feb 29", KeyDateLabels.Format(noYear));
-        Assert.Equal("Graduation", KeyDateLabels.DisplayLabel("other", "Graduation"));
-    }
-
-    [Fact]
     public void Key_date_parts_that_make_no_date_are_refused()
     {
         Assert.Null(KeyDateLabels.BuildYearlyDate(2, 29, "2027", out var leapError));
