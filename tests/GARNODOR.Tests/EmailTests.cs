@@ -74,6 +74,9 @@ public class EmailTests
             var scheduled = await bulk.ScheduleCampaignAsync("Later", "Hi {{BusinessName}}", "<p>Soon</p>", null, prepared,
                 DateTime.UtcNow.AddSeconds(1), "planner");
             campaignId = scheduled.Id;
+            var cancelled = await bulk.ScheduleCampaignAsync("Never", "Hi", "<p>Off</p>", null, prepared, DateTime.UtcNow.AddDays(1), "planner");
+            Assert.True(await bulk.CancelScheduledCampaignAsync(cancelled.Id));
+            Assert.Null((await bulk.GetCampaignByIdAsync(cancelled.Id))!.ScheduledSendAtUtc);
         }
 
         var dispatcher = host.Services.GetRequiredService<IScheduledCampaignDispatcherService>();
@@ -83,7 +86,8 @@ public class EmailTests
         dispatcher.Start();
         try
         {
-            Assert.Equal(campaignId, (await dispatched.Task.WaitAsync(TimeSpan.FromSeconds(30))).Id);
+            var notice = await dispatched.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.Equal((campaignId, 1), (notice.Id, notice.SentCount));
         }
         finally
         {

@@ -86,7 +86,8 @@ public class LicenseTrackingUpdateTests
         var server = await StandIn.StartAsync(host.Root);
         await File.WriteAllTextAsync(server.FeedPath,
             "{\"latest\":{\"version\":\"999.1.0\",\"downloadUrl\":\"https://updates.example/download\"}," +
-            "\"messages\":[{\"id\":\"m1\",\"message\":\"Renew soon\"}]}");
+            "\"messages\":[{\"id\":\"m1\",\"message\":\"Renew soon\"}]," +
+            $"\"releaseNotes\":[{{\"version\":\"{System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version}\",\"notes\":\"Faster lists\"}}]}}");
         await host.Services.GetRequiredService<ITrackingSettingsService>().SaveAsync(new TrackingSettings { BaseUrl = server.BaseUrl });
         var updates = host.Services.GetRequiredService<IUpdateCheckService>();
 
@@ -96,6 +97,8 @@ public class LicenseTrackingUpdateTests
         Assert.Equal("Renew soon", (await updates.GetEditionMessageAsync())?.Message);
         updates.DismissMessage("m1");
         Assert.Null(await updates.GetEditionMessageAsync());
+        Assert.Equal("Faster lists", (await updates.GetWhatsNewAsync())?.Notes);
+        Assert.Null(await updates.GetWhatsNewAsync());
 
         await server.DisposeAsync();
         Assert.False((await updates.CheckAsync()).IsUpdateAvailable);

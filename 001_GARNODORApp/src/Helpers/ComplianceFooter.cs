@@ -26,6 +26,10 @@ public static class ComplianceFooter
 
     {
 
+        if (UnsubscribeLink.HasMarker(body)) return body;
+
+
+
         var senderName = !string.IsNullOrWhiteSpace(settings?.FromName) ? settings.FromName : "our organization";
 
         var address = settings?.MailingAddress ?? "";

@@ -73,7 +73,15 @@ public class UpdateCheckService : IUpdateCheckService
     {
         var feed = await FetchFeedAsync(cancellationToken);
         var current = CurrentVersion;
-        return feed?.ReleaseNotes?.FirstOrDefault(n => !IsNewer(n.Version, current) && !IsNewer(current, n.Version));
+        var notes = feed?.ReleaseNotes?.FirstOrDefault(n => !IsNewer(n.Version, current) && !IsNewer(current, n.Version));
+
+        // Shown once per version: remembered beside the dismissed messages.
+        var shownKey = "whats-new:" + current;
+        if (notes is null || ReadDismissed().Contains(shownKey))
+            return null;
+
+        DismissMessage(shownKey);
+        return notes;
     }
 
     public void DismissMessage(string messageId)

@@ -66,7 +66,7 @@ public class ScheduledCampaignDispatcherService : IScheduledCampaignDispatcherSe
                 {
                     var by = string.IsNullOrWhiteSpace(campaign.ScheduledBy) ? "System" : campaign.ScheduledBy;
                     await bulkEmail.SendCampaignAsync(campaign.Id, progress: null, createdBy: by);
-                    CampaignDispatched?.Invoke(campaign);
+                    CampaignDispatched?.Invoke(await bulkEmail.GetCampaignByIdAsync(campaign.Id) ?? campaign);
                 }
                 catch (Exception ex)
                 {

@@ -68,6 +68,7 @@ public class EmailCampaignRepository : IEmailCampaignRepository
         existing.SkippedCount = campaign.SkippedCount;
         existing.StartedAt = campaign.StartedAt;
         existing.CompletedAt = campaign.CompletedAt;
+        existing.ScheduledSendAtUtc = campaign.ScheduledSendAtUtc;
         await db.SaveChangesAsync(cancellationToken);
     }
 
