@@ -160,13 +160,15 @@ public class ServicesImportTests
         await File.WriteAllTextAsync(csv, "First Name,Last Name,Business Name,Email\nMia,Wong,,mia@example.com\n,,,nobody@example.com\n");
         using var scope = host.Services.CreateScope();
         var workflow = scope.ServiceProvider.GetRequiredService<IImportWorkflowService>();
+        var preferences = host.Services.GetRequiredService<GARNODOR.Services.Settings.IUserPreferencesService>();
+        var settings = await preferences.LoadAsync();
+        settings.MaxRecordsPerImport = 2;
+        await preferences.SaveAsync(settings);
 
         var state = await workflow.LoadFileAsync(csv);
         Assert.Equal("Mia Wong", state.BusinessRecords[0].BusinessName);
         Assert.Equal((2, 1, 1), (state.Validation!.TotalRecords, state.Validation.ValidRecords, state.Validation.ErrorRecords));
 
-        var preferences = host.Services.GetRequiredService<GARNODOR.Services.Settings.IUserPreferencesService>();
-        var settings = await preferences.LoadAsync();
         settings.MaxRecordsPerImport = 1;
         await preferences.SaveAsync(settings);
         state = await workflow.LoadFileAsync(csv);

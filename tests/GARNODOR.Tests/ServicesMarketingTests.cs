@@ -32,9 +32,10 @@ public class ServicesMarketingTests
         var (host, scope, _) = await StartAsync(
             new Business { BusinessName = "North Cafe", City = "Toronto", Email = "n@cafe.example" },
             new Business { BusinessName = "South Cafe", City = "Toronto" },
-            new Business { BusinessName = "West Cafe", City = "Vancouver", Email = "w@cafe.example" });
+            new Business { BusinessName = "West Cafe", City = "Vancouver", Email = "w@cafe.example", Status = "Inactive" });
         using var _h = host;
         var smartLists = scope.ServiceProvider.GetRequiredService<ISmartListService>();
+        Assert.Equal(2, (await smartLists.PreviewAsync(new SmartListCriteria { Status = "active" })).Count);
 
         var saved = await smartLists.SaveAsync(new SmartList { Name = "Toronto with email" }, new SmartListCriteria { City = "toronto", HasEmail = true });
         var run = await smartLists.ExecuteAsync(Assert.Single(await smartLists.GetAllAsync()));

@@ -7,6 +7,7 @@ using GARNODOR.Core.Settings;
 using GARNODOR.Data;
 using GARNODOR.Services.Businesses;
 using GARNODOR.Services.Diagnostics;
+using GARNODOR.Services.Identity;
 using GARNODOR.Services.Settings;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -91,6 +92,8 @@ public class SettingsBackupTests
         var settings = await preferences.LoadAsync();
         settings.ThemeName = "Dark";
         await preferences.SaveAsync(settings);
+        var accounts = host.Services.GetRequiredService<IUserAccountService>();
+        await accounts.CreateFirstAdminAsync("owner", "Owner", "Secret-123");
         var fullBackup = host.Services.GetRequiredService<IFullBackupService>();
 
         var zip = await fullBackup.CreateFullBackupAsync(Path.Combine(host.Root, "Out", "full.zip"));
@@ -108,6 +111,7 @@ public class SettingsBackupTests
         settings.ThemeName = "Light";
         await preferences.SaveAsync(settings);
         File.Delete(Path.Combine(data, "Documents", "7", "quote.txt"));
+        File.Delete(Path.Combine(data, "users.json"));
         var validation = await fullBackup.PrepareRestoreAsync(zip);
         Assert.True(validation.IsValid, validation.Message);
         PendingFullRestoreMarker.Stage(validation.StagingFolder!);
@@ -116,6 +120,7 @@ public class SettingsBackupTests
         Assert.Equal("Kept", await BusinessNamesAsync(host));
         Assert.Equal("Dark", (await preferences.LoadAsync()).ThemeName);
         Assert.True(File.Exists(Path.Combine(data, "Documents", "7", "quote.txt")));
+        Assert.Equal("owner", Assert.Single(await accounts.GetAllAsync()).Username);
         Assert.False(Directory.Exists(validation.StagingFolder));
     }
 

@@ -72,7 +72,8 @@ public static class PendingFullRestoreMarker
                 "preferences.json",
                 "smtp-settings.json",
                 "tracking-settings.json",
-                "report-schedules.json"
+                "report-schedules.json",
+                "users.json"
             })
             {
                 string stagedFile = Path.Combine(stagingFolder, configFile);

@@ -130,7 +130,15 @@ public class SmartListRepository : ISmartListRepository
         query = ApplyContains(query, NormalizePostal(criteria.PostalCode), x => x.PostalCode.Replace(" ", ""));
         query = ApplyContains(query, criteria.Category, x => x.Category);
         query = ApplyContains(query, criteria.Industry, x => x.Industry);
-        query = ApplyContains(query, criteria.Status, x => x.Status);
+
+        // Status is picked from a fixed list: "Active" must not also find "Inactive".
+        if (!string.IsNullOrWhiteSpace(criteria.Status))
+        {
+            var status = criteria.Status.Trim().ToLower();
+
+            query = query.Where(x => x.Status.ToLower() == status);
+        }
+
         query = ApplyContains(query, criteria.CrmStatus, x => x.CrmStatus);
         query = ApplyContains(query, criteria.Country, x => x.Country);
         query = ApplyContains(query, criteria.ContactPerson, x => x.ContactPerson);

@@ -17,7 +17,12 @@ public class LoginHistoryRowViewModel
     public string EventType { get; }
     public DateTime TimestampLocal { get; }
 
-    public string EventDisplay => EventType == "SignedOut" ? "Signed Out" : "Logged In";
+    public string EventDisplay => EventType switch
+    {
+        "SignedOut" => "Signed Out",
+        "AppClosed" => "App Closed",
+        _ => "Logged In"
+    };
 
     public string TimestampDisplay => TimestampLocal.ToString("g");
 }

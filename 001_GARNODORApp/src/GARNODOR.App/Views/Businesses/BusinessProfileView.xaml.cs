@@ -271,6 +271,14 @@ public partial class BusinessProfileView : UserControl
             case "Follow-up":
                 await OpenRelatedFollowUpAsync(activity);
                 break;
+            default:
+                // Follow-ups are logged under their own type ("Phone Call", "Meeting", ...) and won/lost
+                // deals as "Customer Won"/"Customer Lost": those open by their link.
+                if (activity.RelatedOpportunityId is not null)
+                    await OpenRelatedOpportunityAsync(activity);
+                else if (activity.RelatedFollowUpId is not null)
+                    await OpenRelatedFollowUpAsync(activity);
+                break;
         }
     }
 

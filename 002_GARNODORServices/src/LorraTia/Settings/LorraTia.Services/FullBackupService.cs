@@ -78,6 +78,7 @@ public sealed class FullBackupService : IFullBackupService
             CopyIfExists(Path.Combine(appDataFolder, "preferences.json"), Path.Combine(tempFolder, "preferences.json"));
             CopyIfExists(Path.Combine(appDataFolder, "tracking-settings.json"), Path.Combine(tempFolder, "tracking-settings.json"));
             CopyIfExists(Path.Combine(appDataFolder, "report-schedules.json"), Path.Combine(tempFolder, "report-schedules.json"));
+            CopyIfExists(Path.Combine(appDataFolder, "users.json"), Path.Combine(tempFolder, "users.json"));
 
             bool smtpIncluded = await WriteRedactedSmtpSettingsAsync(appDataFolder, tempFolder, cancellationToken);
 
@@ -213,13 +214,14 @@ public sealed class FullBackupService : IFullBackupService
             $"Machine: {Environment.MachineName}",
             $"",
             $"Contents:",
-            $" - database.db (businesses, CRM/opportunities, notes, follow-ups, timeline, smart lists, segments, users, document metadata)",
+            $" - database.db (businesses, CRM/opportunities, notes, follow-ups, timeline, smart lists, segments, login history, document metadata)",
             $" - Documents/ (uploaded business document files, if any)",
             $" - EmailPictures/ (pictures placed in email bodies from this computer, if any)",
             $" - EmailAttachments/ (attachment copies of email campaigns, if any)",
             $" - preferences.json (theme, time zone, window layout, dashboard settings, etc.)",
             $" - tracking-settings.json",
             $" - report-schedules.json",
+            $" - users.json (user accounts)",
             smtpIncluded
                 ? " - smtp-settings.json (password NOT included -- re-enter it in Settings > Outgoing Email after restoring)"
                 : " - smtp-settings.json was not present on this machine and is not included",

@@ -49,12 +49,15 @@ public class ImportWorkflowService : IImportWorkflowService
         // mapped or validated.
         int maxRecordsPerImport = (await userPreferencesService.LoadAsync(cancellationToken)).MaxRecordsPerImport;
 
+        // The line count includes the header row, which is not a record.
+        int estimatedRecords = CurrentState.Inspection.EstimatedRows - (CurrentState.Inspection.HasHeaderRow ? 1 : 0);
+
         if (CurrentState.Inspection.IsSupported &&
-            CurrentState.Inspection.EstimatedRows > maxRecordsPerImport)
+            estimatedRecords > maxRecordsPerImport)
         {
             CurrentState.Inspection.IsSupported = false;
             CurrentState.Inspection.Message =
-                $"This file has approximately {CurrentState.Inspection.EstimatedRows:N0} records, which is over " +
+                $"This file has approximately {estimatedRecords:N0} records, which is over " +
                 $"the current limit of {maxRecordsPerImport:N0} records per import. Please split this file into " +
                 $"smaller files of {maxRecordsPerImport:N0} records or fewer and import each one separately, " +
                 "or raise the limit in Settings.";
