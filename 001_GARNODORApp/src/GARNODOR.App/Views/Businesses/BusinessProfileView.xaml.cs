@@ -13,6 +13,7 @@ using GARNODOR.App.Views.Opportunities;
 using GARNODOR.App.ViewModels.Businesses;
 using GARNODOR.Core.Entities;
 using GARNODOR.Services.Crm;
+using GARNODOR.Services.Identity;
 using GARNODOR.Services.Marketing.Email;
 using GARNODOR.Services.Opportunities;
 using Microsoft.Extensions.DependencyInjection;
@@ -300,6 +301,14 @@ public partial class BusinessProfileView : UserControl
         {
             ModernDialogWindow.ShowWarning("Opportunity Not Found",
                 "This opportunity could not be found -- it may have been deleted.");
+            return;
+        }
+
+        // As on the Dashboard: the owner is checked before the editor makes a rep the owner.
+        if (!await App.Host.Services.GetRequiredService<ICurrentUserService>().CanModifyAssignmentAsync(opportunity.AssignedUser))
+        {
+            ModernDialogWindow.ShowWarning("Access Restricted",
+                "Only the opportunity's assigned owner or an Administrator can edit this opportunity.");
             return;
         }
 
