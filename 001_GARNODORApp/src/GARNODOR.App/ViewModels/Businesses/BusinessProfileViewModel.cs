@@ -1887,8 +1887,7 @@ public class BusinessProfileViewModel : AsyncOperationViewModel
         }
 
         // The editor has already set a rep's own name as owner: check the owner the deal had before editing.
-        var storedOwner = opportunity.Id == 0 ? null
-            : (await _opportunityService.GetByBusinessAsync(Business.Id)).FirstOrDefault(x => x.Id == opportunity.Id)?.AssignedUser;
+        var storedOwner = (await _opportunityService.GetByBusinessAsync(Business.Id)).FirstOrDefault(x => x.Id == opportunity.Id)?.AssignedUser;
         if (opportunity.Id != 0 && !await _currentUserService.CanModifyAssignmentAsync(storedOwner ?? opportunity.AssignedUser))
         {
             await _dialogs.ShowWarningAsync("Access Restricted", "Only the opportunity's assigned owner or an Administrator can edit this opportunity.");
