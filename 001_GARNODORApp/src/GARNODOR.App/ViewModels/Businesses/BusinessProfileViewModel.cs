@@ -899,6 +899,8 @@ public class BusinessProfileViewModel : AsyncOperationViewModel
         ClearKeyDateForm();
         Activities.Clear();
         FilteredActivities.Clear();
+        Documents.Clear();
+        FilteredDocuments.Clear();
         Opportunities.Clear();
         UpdateOpportunitySummary();
 
