@@ -58,6 +58,7 @@ public class DirectMailViewModel : AsyncOperationViewModel
     private double runProgressPercent;
     private string runProgressText = "";
     private string historySearchText = "";
+    private int historyFilterVersion;
     private DateTime? historyDateFrom;
     private DateTime? historyDateTo;
     private string recipientSearchText = "";
@@ -746,6 +747,7 @@ public class DirectMailViewModel : AsyncOperationViewModel
 
     private async Task ApplyHistoryFilterAsync()
     {
+        int version = ++historyFilterVersion;
         IEnumerable<DirectMailCampaign> query = CampaignHistory;
 
         if (!string.IsNullOrWhiteSpace(HistorySearchText))
@@ -760,6 +762,9 @@ public class DirectMailViewModel : AsyncOperationViewModel
             {
                 recipientMatchIds = new HashSet<int>();
             }
+
+            if (version != historyFilterVersion)
+                return;
 
             query = query.Where(c =>
                 c.Name.Contains(search, StringComparison.OrdinalIgnoreCase) ||
