@@ -391,7 +391,9 @@ public sealed class SegmentationViewModel : AsyncOperationViewModel
         if (SelectedSegment is not null)
         {
             await service.UpdateRunStatisticsAsync(SelectedSegment.Id, result.TotalCount, cancellationToken);
-            await ReloadSegmentsAsync(SelectedSegment.Id, cancellationToken);
+            SelectedSegment.LastRunAt = DateTime.UtcNow;
+            SelectedSegment.LastResultCount = result.TotalCount;
+            OnPropertyChanged(nameof(SegmentMetadata));
         }
 
         StatusMessage = result.WasTruncated
