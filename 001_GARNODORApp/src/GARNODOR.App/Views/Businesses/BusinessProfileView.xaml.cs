@@ -261,25 +261,32 @@ public partial class BusinessProfileView : UserControl
 
     private async Task OpenTimelineEntryAsync(BusinessActivity activity)
     {
-        switch (activity.Type)
+        try
         {
-            case "Email":
-                await ShowEmailDetailAsync(activity);
-                break;
-            case "Opportunity":
-                await OpenRelatedOpportunityAsync(activity);
-                break;
-            case "Follow-up":
-                await OpenRelatedFollowUpAsync(activity);
-                break;
-            default:
-                // Follow-ups are logged under their own type ("Phone Call", "Meeting", ...) and won/lost
-                // deals as "Customer Won"/"Customer Lost": those open by their link.
-                if (activity.RelatedOpportunityId is not null)
+            switch (activity.Type)
+            {
+                case "Email":
+                    await ShowEmailDetailAsync(activity);
+                    break;
+                case "Opportunity":
                     await OpenRelatedOpportunityAsync(activity);
-                else if (activity.RelatedFollowUpId is not null)
+                    break;
+                case "Follow-up":
                     await OpenRelatedFollowUpAsync(activity);
-                break;
+                    break;
+                default:
+                    // Follow-ups are logged under their own type ("Phone Call", "Meeting", ...) and won/lost
+                    // deals as "Customer Won"/"Customer Lost": those open by their link.
+                    if (activity.RelatedOpportunityId is not null)
+                        await OpenRelatedOpportunityAsync(activity);
+                    else if (activity.RelatedFollowUpId is not null)
+                        await OpenRelatedFollowUpAsync(activity);
+                    break;
+            }
+        }
+        catch (Exception ex)
+        {
+            ModernDialogWindow.ShowError("Could Not Open Timeline Entry", ex.ToString());
         }
     }
 
