@@ -29,9 +29,9 @@ public static class LocalPicturePreview
                 e.Response = webView.Environment.CreateWebResourceResponse(
                     stream, 200, "OK", "Content-Type: " + ContentType(uri.LocalPath));
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                // The picture went away or is locked; the preview shows it as missing.
+                // The picture went away, is locked or may not be read; the preview shows it as missing.
             }
         };
     }
