@@ -92,6 +92,8 @@ public abstract class AsyncOperationViewModel : ViewModelBase
 
         CancelCurrentOperation();
         var previous = currentOperationTask;
+        var completion = new TaskCompletionSource();
+        currentOperationTask = completion.Task;
         if (previous != null)
         {
             try { await previous; } catch { }
@@ -108,13 +110,12 @@ public abstract class AsyncOperationViewModel : ViewModelBase
             await YieldUntilRenderedAsync();
             var stopwatch = Stopwatch.StartNew();
 
-            var operationTask = RunOperationAsync(operation, cancellation, showErrors, stopwatch);
-            currentOperationTask = operationTask;
-            await operationTask;
+            await RunOperationAsync(operation, cancellation, showErrors, stopwatch);
         }
         finally
         {
             cancellation?.Dispose();
+            completion.TrySetResult();
         }
     }
 
