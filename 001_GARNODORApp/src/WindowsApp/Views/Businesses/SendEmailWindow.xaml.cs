@@ -257,7 +257,8 @@ public partial class SendEmailWindow : Window
 
     private void Cancel_Click(object sender, RoutedEventArgs e)
     {
-        DialogResult = false;
+        if (!isSending)
+            DialogResult = false;
     }
 
     private void DragHandle_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -271,6 +272,7 @@ public partial class SendEmailWindow : Window
         if (e.Key != System.Windows.Input.Key.Escape)
             return;
         e.Handled = true;
-        DialogResult = false;
+        if (!isSending)
+            DialogResult = false;
     }
 }
