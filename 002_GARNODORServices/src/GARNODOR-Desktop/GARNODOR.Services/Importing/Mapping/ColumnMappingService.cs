@@ -67,13 +67,17 @@ public class ColumnMappingService : IColumnMappingService
     private static double Score(string source, string target)
     {
         if (source == target)             return 1.0;
-        if (source.Contains(target) ||
-            target.Contains(source))      return 0.90;
+        if (ContainsTerm(source, target) ||
+            ContainsTerm(target, source))  return 0.90;
 
         var dist = LevenshteinDistance(source, target);
         var max  = Math.Max(source.Length, target.Length);
         return max == 0 ? 0 : 1.0 - ((double)dist / max);
     }
+
+    // A short term ("x", "ig", "tel") counts only as a whole word; a longer one also inside a word ("BusinessPhone").
+    private static bool ContainsTerm(string text, string term) =>
+        term.Length > 3 ? text.Contains(term) : (" " + text + " ").Contains(" " + term + " ");
 
     private static int LevenshteinDistance(string a, string b)
     {
