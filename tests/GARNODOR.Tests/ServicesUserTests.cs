@@ -18,6 +18,11 @@ public class ServicesUserTests
         using var scope = host.Services.CreateScope();
         var history = scope.ServiceProvider.GetRequiredService<ILoginHistoryRepository>();
 
+        await File.WriteAllTextAsync(UserAccountService.GetSettingsPath(), "{ unreadable");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => accounts.CreateFirstAdminAsync("eve", "Eve", "password-9"));
+        Assert.Equal("{ unreadable", await File.ReadAllTextAsync(UserAccountService.GetSettingsPath()));
+        File.Delete(UserAccountService.GetSettingsPath());
+
         Assert.False(await accounts.HasAnyUsersAsync());
         var admin = await accounts.CreateFirstAdminAsync("ana", "Ana Admin", "correct-horse");
         await Assert.ThrowsAsync<InvalidOperationException>(() => accounts.CreateFirstAdminAsync("bob", "Bob", "password-2"));

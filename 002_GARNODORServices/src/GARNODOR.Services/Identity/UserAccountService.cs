@@ -16,6 +16,7 @@ public class UserAccountService : IUserAccountService
 
     private readonly string filePath;
     private readonly SemaphoreSlim gate = new(1, 1);
+    private UserAccountStore? unreadableStore;
 
     public UserAccountService()
     {
@@ -252,16 +253,20 @@ public class UserAccountService : IUserAccountService
         catch (JsonException)
         {
             // Corruption falls back to an empty store rather than crashing.
-            return new UserAccountStore();
+            return unreadableStore = new UserAccountStore();
         }
         catch (IOException)
         {
-            return new UserAccountStore();
+            return unreadableStore = new UserAccountStore();
         }
     }
 
     private async Task SaveUnlockedAsync(UserAccountStore store, CancellationToken cancellationToken)
     {
+        if (ReferenceEquals(store, unreadableStore))
+        {
+            throw new InvalidOperationException("The users file could not be read, so changes were not saved.");
+        }
         var temporaryFile = filePath + ".tmp";
         await using (var stream = new FileStream(temporaryFile, FileMode.Create, FileAccess.Write, FileShare.None, 8192, useAsync: true))
         {
