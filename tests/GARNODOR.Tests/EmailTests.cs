@@ -56,6 +56,18 @@ public class EmailTests
         Assert.Equal(["Sent", "Sent", "Suppressed"], recipients.Select(r => r.Status).Order());
         var stored = await bulk.GetCampaignByIdAsync(campaign.Id);
         Assert.Equal(("Completed", 2), (stored!.Status, stored.SentCount));
+
+        using var cancellation = new CancellationTokenSource();
+        var stopped = await bulk.CreateCampaignAsync("Summer", "More news", body, null, await bulk.PrepareRecipientsAsync(businesses));
+        await bulk.SendCampaignAsync(stopped.Id, new CancelOnReport(cancellation), "tester", cancellation.Token);
+        stored = await bulk.GetCampaignByIdAsync(stopped.Id);
+        Assert.Equal(("Cancelled", 1), (stored!.Status, stored.SentCount));
+    }
+
+    /// <summary>Stands for the user's Cancel, pressed as the first recipient is reported sent.</summary>
+    private sealed class CancelOnReport(CancellationTokenSource cancellation) : IProgress<BulkEmailSendProgress>
+    {
+        public void Report(BulkEmailSendProgress value) => cancellation.Cancel();
     }
 
     [Fact]

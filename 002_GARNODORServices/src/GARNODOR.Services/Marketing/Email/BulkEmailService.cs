@@ -501,7 +501,7 @@ public class BulkEmailService : IBulkEmailService
         campaign.Status = cancelled ? "Cancelled" : "Completed";
         campaign.CompletedAt = cancelled ? null : DateTime.UtcNow;
 
-        await campaignRepository.UpdateCampaignAsync(campaign, cancellationToken);
+        await campaignRepository.UpdateCampaignAsync(campaign, cancelled ? CancellationToken.None : cancellationToken);
     }
 
     private static string Describe(string? value)
