@@ -206,7 +206,7 @@ public class ReportsTests
     }
 
     [Fact]
-    public async Task Source_channel_splits_businesses_into_bulk_import_manual_entry_and_unattributed()
+    public async Task Source_channel_splits_businesses_into_bulk_import_their_own_source_and_unattributed()
     {
         var (host, services, _) = await StartAsync();
         using var _h = host;
@@ -221,7 +221,7 @@ public class ReportsTests
         var rows = await services.GetRequiredService<ISourceChannelReportService>().GetRowsAsync(null, null);
 
         Assert.Equal(
-            [("Bulk Import", 2, 50.0, 50.0, 50.0, "spring.csv"), ("Manual Entry", 1, 25.0, 100.0, 0.0, ""), ("Unattributed", 1, 25.0, 0.0, 0.0, "")],
+            [("Bulk Import", 2, 50.0, 50.0, 50.0, "spring.csv"), ("Trade show", 1, 25.0, 100.0, 0.0, ""), ("Unattributed", 1, 25.0, 0.0, 0.0, "")],
             rows.Select(r => (r.Channel, r.BusinessCount, r.PercentOfTotal, r.PercentWithEmail, r.PercentWithPhone, r.SourceDetail)));
     }
 

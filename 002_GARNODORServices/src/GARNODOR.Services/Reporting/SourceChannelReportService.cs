@@ -102,7 +102,7 @@ public sealed class SourceChannelReportService : ISourceChannelReportService
             return BulkImportChannel;
 
         if (!string.IsNullOrEmpty(business.Source?.Trim()))
-            return "Manual Entry";
+            return business.Source!.Trim();
 
         return "Unattributed";
     }
