@@ -97,6 +97,8 @@ public static class DatabaseLocationMigrator
                 "Database migration from {LegacyPath} to {NewPath} failed. Startup is being aborted to avoid risking data loss -- the original database at the legacy location was not touched.",
                 oldPath, newPath);
             TryDelete(tempPath);
+            TryDelete(newPath + "-wal");
+            TryDelete(newPath + "-shm");
             throw;
         }
     }
