@@ -98,8 +98,8 @@ public static class PendingFullRestoreMarker
         }
         finally
         {
-            // The staging folder and the marker are removed on success and on failure alike.
-            TryDeleteFolder(stagingFolder);
+            // The marker is removed on success and on failure alike; the staging folder only after a successful restore.
+            if (appliedFrom != null) TryDeleteFolder(stagingFolder);
             TryDeleteMarker(markerPath);
         }
     }
