@@ -225,7 +225,7 @@ public class BusinessCrmRepository : IBusinessCrmRepository
         if (query.OverdueOnly == true)
         {
             var now = DateTime.UtcNow;
-            data = data.Where(x => x.DueAt != null && x.DueAt < now && x.Status != "Completed");
+            data = data.Where(x => x.DueAt != null && x.DueAt < now && x.Status != "Completed" && x.Status != "Cancelled");
         }
 
         var safeTake = Math.Clamp(query.Take, 1, 50000);
