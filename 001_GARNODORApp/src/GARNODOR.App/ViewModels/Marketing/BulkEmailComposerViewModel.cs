@@ -134,6 +134,7 @@ public class BulkEmailComposerViewModel : AsyncOperationViewModel
     public ObservableCollection<EmailCampaign> FilteredCampaignHistory { get; } = new();
 
     private string historySearchText = "";
+    private int historyFilterVersion;
     public string HistorySearchText
     {
         get => historySearchText;
@@ -662,6 +663,7 @@ public class BulkEmailComposerViewModel : AsyncOperationViewModel
 
     private async Task ApplyHistoryFilterAsync()
     {
+        int version = ++historyFilterVersion;
         IEnumerable<EmailCampaign> query = CampaignHistory;
 
         if (!string.IsNullOrWhiteSpace(HistorySearchText))
@@ -681,6 +683,11 @@ public class BulkEmailComposerViewModel : AsyncOperationViewModel
             {
                 // A failure here should not also wipe out the name/subject search result.
                 recipientMatchIds = new HashSet<int>();
+            }
+
+            if (version != historyFilterVersion)
+            {
+                return;
             }
 
             query = query.Where(c =>
