@@ -180,7 +180,7 @@ public class ServicesImportTests
     public async Task Csv_reader_keeps_quoted_delimiters_quotes_and_line_breaks_and_skips_blank_lines()
     {
         var path = Path.GetTempFileName();
-        await File.WriteAllTextAsync(path, "Name;Note\n\n\"A;B\";\"said \"\"hi\"\"\nthen left\"\nC;\n");
+        await File.WriteAllTextAsync(path, "  \nName;Note\n\n\"A;B\";\"said \"\"hi\"\"\nthen left\"\nC;\n");
         var rows = new List<CsvStreamRecord>();
         await foreach (var row in new CsvStreamReader().ReadAsync(path, ";"))
             rows.Add(row);

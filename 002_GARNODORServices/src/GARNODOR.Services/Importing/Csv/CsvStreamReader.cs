@@ -32,7 +32,7 @@ public class CsvStreamReader : ICsvStreamReader
         string? line;
         while ((line = await reader.ReadLineAsync(cancellationToken)) is not null)
         {
-            if (line.Length == 0)
+            if (line.Trim().Length == 0)
             {
                 continue;
             }
