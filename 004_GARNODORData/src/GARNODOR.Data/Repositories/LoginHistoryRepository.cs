@@ -1,24 +1,44 @@
-using Microsoft.EntityFrameworkCore;
-
 using GARNODOR.Core.Common;
 using GARNODOR.Core.Entities;
+using Microsoft.EntityFrameworkCore;
 
 namespace GARNODOR.Data.Repositories;
 
-/// <summary>
-/// Security audit trail for sign-in related events.
-/// </summary>
-public interface ILoginHistoryRepository
+public class LoginHistoryRepository : ILoginHistoryRepository
 {
-    /// <summary>
-    /// Records a security event for the given user.
-    /// </summary>
-    Task RecordAsync(string username, string displayName, string eventType,
-        CancellationToken cancellationToken = default);
+    private readonly AppDbContext db;
 
-    /// <summary>
-    /// Returns a page of audit rows.
-    /// </summary>
-    Task<PagedResult<LoginHistoryEntry>> GetPagedAsync(int pageNumber, int pageSize,
-        CancellationToken cancellationToken = default);
+    public LoginHistoryRepository(AppDbContext db)
+    {
+        this.db = db;
+    }
+
+    public async Task RecordAsync(string username, string displayName, string eventType,
+        CancellationToken cancellationToken = default)
+    {
+        db.LoginHistory.Add(new LoginHistoryEntry
+        {
+            Username = username,
+            DisplayName = displayName,
+            EventType = eventType,
+            TimestampLocal = DateTime.Now
+        });
+        await db.SaveChangesAsync(cancellationToken);
+    }
+
+    public async Task<PagedResult<LoginHistoryEntry>> GetPagedAsync(int pageNumber, int pageSize,
+        CancellationToken cancellationToken = default)
+    {
+        var clampedPageSize = Math.Clamp(pageSize, 1, 1000);
+        var query = db.LoginHistory.AsNoTracking();
+        var totalCount = await query.CountAsync(cancellationToken);
+        var totalPages = totalCount == 0 ? 1 : (int)Math.Ceiling(totalCount / (double)clampedPageSize);
+        var clampedPage = Math.Clamp(pageNumber, 1, totalPages);
+        var items = await query
+            .OrderByDescending(x => x.TimestampLocal)
+            .Skip((clampedPage - 1) * clampedPageSize)
+            .Take(clampedPageSize)
+            .ToListAsync(cancellationToken);
+        return new PagedResult<LoginHistoryEntry>(items, clampedPage, clampedPageSize, totalCount);
+    }
 }

@@ -1,24 +1,41 @@
-using Microsoft.EntityFrameworkCore;
-
 using GARNODOR.Core.Entities;
+using Microsoft.EntityFrameworkCore;
 
 namespace GARNODOR.Data.Repositories;
 
-public interface IMappingTemplateRepository
+public class MappingTemplateRepository : IMappingTemplateRepository
 {
-    /// <summary>
-    /// Returns every saved import mapping template.
-    /// </summary>
-    Task<List<MappingTemplate>> GetAllAsync();
+    private readonly AppDbContext db;
 
-    /// <summary>Returns the number of saved mapping templates.</summary>
-    Task<int> CountAsync();
+    public MappingTemplateRepository(AppDbContext db)
+    {
+        this.db = db;
+    }
 
-    Task AddAsync(MappingTemplate template);
-    Task UpdateAsync(MappingTemplate template);
+    public async Task<List<MappingTemplate>> GetAllAsync()
+    {
+        return await db.MappingTemplates.OrderBy(x => x.Name).ToListAsync();
+    }
 
-    /// <summary>
-    /// Deletes a single template by id.
-    /// </summary>
-    Task DeleteAsync(int id);
+    public async Task<int> CountAsync()
+    {
+        return await db.MappingTemplates.CountAsync();
+    }
+
+    public async Task AddAsync(MappingTemplate template)
+    {
+        db.MappingTemplates.Add(template);
+        await db.SaveChangesAsync();
+    }
+
+    public async Task UpdateAsync(MappingTemplate template)
+    {
+        db.MappingTemplates.Update(template);
+        await db.SaveChangesAsync();
+    }
+
+    public async Task DeleteAsync(int id)
+    {
+        await db.MappingTemplates.Where(x => x.Id == id).ExecuteDeleteAsync();
+    }
 }
