@@ -195,9 +195,9 @@ public class UserAccountService : IUserAccountService
 
     private static void EnsurePasswordLength(string? password)
     {
-        if (string.IsNullOrEmpty(password) || password.Length < 8)
+        if (string.IsNullOrEmpty(password) || password.Length < PasswordPolicy.MinimumLength)
         {
-            throw new InvalidOperationException("Password must be at least 8 characters.");
+            throw new InvalidOperationException($"Password must be at least {PasswordPolicy.MinimumLength} characters.");
         }
     }
 

@@ -129,9 +129,9 @@ public class LoginViewModel : ViewModelBase
             ErrorMessage = "Choose a username.";
             return;
         }
-        if (string.IsNullOrEmpty(Password) || Password.Length < 8)
+        if (string.IsNullOrEmpty(Password) || Password.Length < PasswordPolicy.MinimumLength)
         {
-            ErrorMessage = $"Password must be at least {8} characters.";
+            ErrorMessage = $"Password must be at least {PasswordPolicy.MinimumLength} characters.";
             return;
         }
         if (Password != ConfirmPassword)

@@ -78,10 +78,10 @@ public partial class UserEditorWindow : Window
             return;
         }
 
-        if (!string.IsNullOrEmpty(Password) && Password.Length < 8)
+        if (!string.IsNullOrEmpty(Password) && Password.Length < PasswordPolicy.MinimumLength)
         {
             ModernDialogWindow.ShowWarning("User validation",
-                $"Password must be at least {8} characters.");
+                $"Password must be at least {PasswordPolicy.MinimumLength} characters.");
             PasswordBox.Focus();
             return;
         }
