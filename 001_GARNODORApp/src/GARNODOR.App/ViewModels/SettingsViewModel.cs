@@ -528,7 +528,7 @@ namespace GARNODOR.App.ViewModels
         internal static void ApplyMicrosoftServer(GARNODOR.Core.Settings.SmtpSettings settings, string account)
         {
             settings.Host = MicrosoftSignInConfig.SmtpHostFor(account);
-            settings.Port = 587;
+            settings.Port = MicrosoftSignInConfig.SmtpPort;
             settings.UseSsl = true;
             settings.FromEmail = account;
         }
@@ -546,7 +546,7 @@ namespace GARNODOR.App.ViewModels
             }
 
             SmtpHost = MicrosoftSignInConfig.SmtpHostFor(SmtpMicrosoftAccount);
-            SmtpPort = 587;
+            SmtpPort = MicrosoftSignInConfig.SmtpPort;
             SmtpUseSsl = true;
             SmtpFromEmail = SmtpMicrosoftAccount;
             SmtpStatusMessage = "Microsoft's server and your signed-in address are filled in. Click Save.";

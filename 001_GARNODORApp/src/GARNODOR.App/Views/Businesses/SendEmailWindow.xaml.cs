@@ -145,7 +145,7 @@ public partial class SendEmailWindow : Window
         }
 
         string count = attachments.Count == 1 ? "1 file" : $"{attachments.Count} files";
-        AttachmentsSummaryText.Text = $"{count}, {EmailCampaignFileStore.FormatSize(attachments.Sum(a => a.SizeBytes))} of {EmailCampaignFileStore.FormatSize(15L * 1024 * 1024)}.";
+        AttachmentsSummaryText.Text = $"{count}, {EmailCampaignFileStore.FormatSize(attachments.Sum(a => a.SizeBytes))} of {EmailCampaignFileStore.FormatSize(EmailCampaignFileStore.MaxTotalAttachmentBytes)}.";
     }
 
     private async void Send_Click(object sender, RoutedEventArgs e)
