@@ -113,6 +113,16 @@ public class DataTests
         Assert.Equal(3, await repository.CountAsync());
         Assert.Equal("Test import", Assert.Single(await repository.SearchSmartAsync(
             new BusinessSearchCriteria { SearchText = "north star", MaxResults = 50 })).Source);
+
+        // Text matching more than 5000 rows: every match is counted and returned.
+        await repository.ExecuteImportAsync(Enumerable.Range(1, 5001).Select(i => new ImportBusinessInstruction
+        {
+            Record = new BusinessRecord { SourceRowNumber = i, BusinessName = $"Cedar Shop {i:D4}" },
+            Action = ImportBusinessAction.CreateNew,
+        }).ToList(), "Cedar import");
+        var cedar = new BusinessSearchCriteria { SearchText = "cedar", MaxResults = 25000 };
+        Assert.Equal(5001, await repository.CountForSmartSearchAsync(cedar));
+        Assert.Equal(5001, (await repository.SearchSmartAsync(cedar)).Count);
     }
 
     [Fact]

@@ -199,7 +199,7 @@ public class BusinessRepository : IBusinessRepository
         {
             List<int> matchingIds = await GetFullTextMatchIdsAsync(criteria.SearchText);
             query = matchingIds.Count > 0
-                ? query.Where(x => matchingIds.Contains(x.Id))
+                ? query.Where(x => EF.Parameter(matchingIds).Contains(x.Id))
                 : query.Where(x => false);
         }
 
@@ -317,7 +317,7 @@ public class BusinessRepository : IBusinessRepository
         {
             using var command = connection.CreateCommand();
             command.CommandText =
-                "SELECT rowid FROM BusinessSearchIndex WHERE BusinessSearchIndex MATCH @match LIMIT 5000;";
+                "SELECT rowid FROM BusinessSearchIndex WHERE BusinessSearchIndex MATCH @match;";
             command.Parameters.AddWithValue("@match", matchQuery);
 
             var ids = new List<int>();
