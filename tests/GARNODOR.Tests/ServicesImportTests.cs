@@ -2,7 +2,9 @@ using System.Text.Json;
 using ClosedXML.Excel;
 using GARNODOR.Core.Businesses;
 using GARNODOR.Core.Entities;
+using GARNODOR.Core.Importing.Duplicates;
 using GARNODOR.Core.Importing.Execution;
+using GARNODOR.Core.Importing.Records;
 using GARNODOR.Services.Businesses;
 using GARNODOR.Services.DataStudio;
 using GARNODOR.Services.Importing.Csv;
@@ -95,6 +97,15 @@ public class ServicesImportTests
         using var scope = host.Services.CreateScope();
         var sessions = await scope.ServiceProvider.GetRequiredService<IDataStudioService>().GetRecentSessionsAsync();
         Assert.Equal(2, sessions.Count);
+
+        // A name match stays scored when more than 75 businesses share the incoming postal code.
+        var samePostalCode = Enumerable.Range(1, 80)
+            .Select(i => new DuplicateCandidate { ExistingBusinessId = i, BusinessName = $"Zeta {i}", PostalCode = "M5V 2T6" })
+            .Append(new DuplicateCandidate { ExistingBusinessId = 81, BusinessName = "Maple Bakery", PostalCode = "M5V 2T6" });
+        var incoming = new BusinessRecord { BusinessName = "Maple Bakery", PostalCode = "M5V 2T6" };
+        var match = Assert.Single(scope.ServiceProvider.GetRequiredService<IDuplicateDetectionService>()
+            .DetectDuplicates([incoming], samePostalCode).Matches);
+        Assert.Equal(81, match.Candidate.ExistingBusinessId);
     }
 
     [Fact]

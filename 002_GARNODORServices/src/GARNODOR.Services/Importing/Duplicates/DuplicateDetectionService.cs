@@ -113,12 +113,13 @@ public class DuplicateDetectionService : IDuplicateDetectionService
             AddMatches(candidateSet, byPhone, NormalizePhone(incoming.Phone));
             AddMatches(candidateSet, byWebsite, NormalizeWebsite(incoming.Website));
             AddMatches(candidateSet, byEmail, incoming.Email?.Trim().ToLowerInvariant() ?? "");
-            AddMatches(candidateSet, byPostalCode, NormalizePostalCode(incoming.PostalCode));
-            AddMatches(candidateSet, byNamePrefix, NamePrefix(incoming.BusinessName));
             AddMatches(candidateSet, byCorporationNumber, NormalizeCorporationNumber(incoming.CorporationNumber));
+            AddMatches(candidateSet, byNamePrefix, NamePrefix(incoming.BusinessName));
+            AddMatches(candidateSet, byPostalCode, NormalizePostalCode(incoming.PostalCode));
 
             // Cap the number of full comparisons. A record with hundreds of indexed matches
-            // (e.g. very common postal code) would otherwise dominate runtime.
+            // (e.g. very common postal code) would otherwise dominate runtime. The set keeps insertion order,
+            // so the loosest key (postal code) is added last and is the one cut.
             var candidateSetForComparison = candidateSet.Count <= 75
                 ? (IEnumerable<DuplicateCandidate>)candidateSet
                 : candidateSet.Take(75);
