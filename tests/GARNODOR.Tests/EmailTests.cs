@@ -118,6 +118,8 @@ public class EmailTests
         using var host = await MailTestKit.StartAsync();
         using var smtp = MailTestKit.StartSmtp();
         await MailTestKit.ConfigureSmtpAsync(host, smtp);
+        var smtpSettings = host.Services.GetRequiredService<ISmtpSettingsService>();
+        await smtpSettings.SaveAsync(await smtpSettings.LoadAsync(), ""); // an empty password keeps the stored one
         var file = Path.Combine(host.Root, "price-list.txt");
         await File.WriteAllTextAsync(file, "Bread 3.00");
 

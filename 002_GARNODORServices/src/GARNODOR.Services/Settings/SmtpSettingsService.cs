@@ -71,9 +71,9 @@ public class SmtpSettingsService : ISmtpSettingsService
     {
         ArgumentNullException.ThrowIfNull(settings);
 
-        //null preserva a password atual; "" limpa; valor substitui e re-encripta.
-        if (newPassword is not null)
-            settings.EncryptedPassword = string.IsNullOrEmpty(newPassword) ? "" : Encrypt(newPassword);
+        //null ou "" preserva a password atual; valor substitui e re-encripta.
+        if (!string.IsNullOrEmpty(newPassword))
+            settings.EncryptedPassword = Encrypt(newPassword);
 
         await gate.WaitAsync(cancellationToken);
 
