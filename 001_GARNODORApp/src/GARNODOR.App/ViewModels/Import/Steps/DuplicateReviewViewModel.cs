@@ -221,6 +221,7 @@ public class DuplicateReviewViewModel : ViewModelBase
         {
             ExistingBusinessId = business.Id,
             BusinessName = business.BusinessName,
+            CorporationNumber = business.CorporationNumber,
             Address = !string.IsNullOrWhiteSpace(business.Address)
                 ? business.Address
                 : business.Street,
@@ -229,7 +230,13 @@ public class DuplicateReviewViewModel : ViewModelBase
             PostalCode = business.PostalCode,
             Phone = business.Phone,
             Email = business.Email,
-            Website = business.Website
+            Website = business.Website,
+            ContactPerson = business.ContactPerson,
+            MobileNo = business.MobileNo,
+            FaxNo = business.FaxNo,
+            Other1 = business.Other1,
+            Other2 = business.Other2,
+            Other3 = business.Other3
         };
     }
 }
